@@ -5,10 +5,11 @@ using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Reflection;
 
-namespace Modest.Modularity
+namespace Modest
 {
 	/// <summary>
-	/// A component that can be found by its id.
+	/// A component that can be found by its id (in namespace Modest, where it does not clash with
+	/// System.ComponentModel.IComponent).
 	/// </summary>
 	public interface IComponent
 	{
@@ -17,6 +18,10 @@ namespace Modest.Modularity
 		/// <summary>The component's display name.</summary>
 		string Name { get; }
 	}
+}
+
+namespace Modest.Modularity
+{
 
 	/// <summary>
 	/// Thrown when a required component is not loaded.

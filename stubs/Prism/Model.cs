@@ -19,10 +19,8 @@ namespace Modest.Stubs.Prism
 	internal sealed class Update
 	{
 		public Expr Prob;
-		/// <summary>Assignments (variable name, value).</summary>
 		public List<(string Name, Expr Value)> Assigns = new();
 		public Func<int[], double> P;
-		/// <summary>Compiled assignments (variable, value).</summary>
 		public (Var V, Func<int[], double> F)[] A;
 	}
 
@@ -67,7 +65,6 @@ namespace Modest.Stubs.Prism
 		public List<Var> Vars = new();
 		public Dictionary<string, Var> VarByName = new();
 		public List<Module> Modules = new();
-		/// <summary>Reward structures in file order.</summary>
 		public List<(string Name, List<RewardItem> Items)> Rewards = new();
 		public int Cap;
 		public List<int[]> States = new();
@@ -112,7 +109,6 @@ namespace Modest.Stubs.Prism
 				else if (v.IsClock) { v.Low = 0; v.High = Cap; }
 				else { v.Low = (int)EvalConst(v.Lo, v.Name); v.High = (int)EvalConst(v.Hi, v.Name); }
 				v.InitVal = v.Init == null || v.IsClock ? v.Low : (int)Math.Round(EvalConst(v.Init, v.Name));
-				if (v.IsBool) v.InitVal = v.InitVal != 0 ? 1 : 0;
 				if (v.InitVal < v.Low || v.InitVal > v.High) throw new PrismException($"Initial value {v.InitVal} of variable \"{v.Name}\" is out of range [{v.Low}..{v.High}]");
 			}
 			foreach (var c in cmds)
@@ -152,12 +148,24 @@ namespace Modest.Stubs.Prism
 			Add(Vars.Select(v => v.InitVal).ToArray());
 			var actions = Modules.SelectMany(m => m.Commands.Select(c => c.Action)).Where(a => a != "").Distinct().ToList();
 			var invariants = Modules.SelectMany(m => m.Invariants).Select(e => e.Compile(this)).ToList();
+			Choice Make(string label, IEnumerable<(double P, int[] T)> dist)
+			{
+				var ch = new Choice { Label = label };
+				foreach (var (pr, t) in dist)
+				{
+					int j = Add(t), pos = ch.Succ.IndexOf(j);
+					if (pos >= 0) ch.Prob[pos] += pr;
+					else { ch.Succ.Add(j); ch.Prob.Add(pr); }
+				}
+				return ch;
+			}
 			for (int k = 0; k < States.Count; k++)
 			{
 				var s = States[k];
-				var raw = new List<(string Label, List<(double P, int[] T)> Dist)>();
+				var list = new List<Choice>();
+				Choices.Add(list);
 				foreach (var c in Modules.SelectMany(m => m.Commands))
-					if (c.Action == "" && c.G(s) != 0) raw.Add(("", Branches(new[] { c }, s)));
+					if (c.Action == "" && c.G(s) != 0) list.Add(Make("", Branches(new[] { c }, s)));
 				foreach (var a in actions)
 				{
 					var combos = new List<List<Command>> { new List<Command>() };
@@ -166,32 +174,17 @@ namespace Modest.Stubs.Prism
 						var en = m.Commands.Where(c => c.Action == a && c.G(s) != 0).ToList();
 						combos = combos.SelectMany(cb => en.Select(c => cb.Append(c).ToList())).ToList();
 					}
-					foreach (var cb in combos) raw.Add((a, Branches(cb, s)));
+					foreach (var cb in combos) list.Add(Make(a, Branches(cb, s)));
 				}
 				if (IsPta)
 				{
 					var t = (int[])s.Clone();
 					foreach (var v in Vars.Where(v => v.IsClock)) t[v.Index] = Math.Min(t[v.Index] + 1, Cap);
-					if (invariants.All(f => f(t) != 0)) raw.Add((null, new List<(double, int[])> { (1.0, t) }));
+					if (invariants.All(f => f(t) != 0)) list.Add(Make(null, new[] { (1.0, t) }));
 				}
-				if (raw.Count == 0)
-				{
-					if (!fixdl) throw new PrismException($"Model contains deadlock states (e.g. a state where {Show(s)}); use -fixdl to add self-loops");
-					raw.Add((null, new List<(double, int[])> { (1.0, s) }));
-				}
-				var list = new List<Choice>();
-				foreach (var (label, dist) in raw)
-				{
-					var ch = new Choice { Label = label };
-					foreach (var (pr, t) in dist)
-					{
-						int j = Add(t), pos = ch.Succ.IndexOf(j);
-						if (pos >= 0) ch.Prob[pos] += pr;
-						else { ch.Succ.Add(j); ch.Prob.Add(pr); }
-					}
-					list.Add(ch);
-				}
-				Choices.Add(list);
+				if (list.Count > 0) continue;
+				if (!fixdl) throw new PrismException($"Model contains deadlock states (e.g. a state where {Show(s)}); use -fixdl to add self-loops");
+				list.Add(Make(null, new[] { (1.0, s) }));
 			}
 		}
 
@@ -201,8 +194,8 @@ namespace Modest.Stubs.Prism
 			foreach (var c in cmds)
 			{
 				double sum = c.Updates.Sum(u => u.P(s));
-				if (Math.Abs(sum - 1) > 1e-6)
-					throw new PrismException($"Probabilities sum to {sum.ToString(CultureInfo.InvariantCulture)} instead of 1 in a command of module \"{c.Module}\" (state {Show(s)})");
+				if (Math.Abs(sum - 1) > 1e-6 || c.Updates.Any(u => u.P(s) < 0))
+					throw new PrismException($"Invalid probabilities summing to {sum.ToString(CultureInfo.InvariantCulture)} in module \"{c.Module}\" (state {Show(s)})");
 				combos = combos.SelectMany(x => c.Updates.Select(u => (x.P * u.P(s), x.U.Append(u).ToList()))).ToList();
 			}
 			var res = new List<(double, int[])>();

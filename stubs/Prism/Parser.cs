@@ -13,10 +13,9 @@ namespace Modest.Stubs.Prism
 	/// <summary>An expression tree node; values are doubles, booleans are 0/1.</summary>
 	internal sealed class Expr
 	{
-		public string Op;
+		public string Op, Name;
 		public Expr L, R;
 		public double Val;
-		public string Name;
 
 		static double B(bool b) => b ? 1 : 0;
 		static readonly Dictionary<string, Func<double, double, double>> Bin = new()
@@ -71,10 +70,8 @@ namespace Modest.Stubs.Prism
 	/// <summary>A property Pmin/Pmax/Rmin/Rmax=? [ F goal ].</summary>
 	internal sealed class Property
 	{
-		public string Text;
-		public bool IsReward;
-		public bool Max;
-		public string Reward;
+		public string Text, Reward;
+		public bool IsReward, Max;
 		public Expr Goal;
 	}
 
@@ -96,8 +93,8 @@ namespace Modest.Stubs.Prism
 			for (int i = 0; i < src.Length;)
 			{
 				var mt = Lex.Match(src, i);
+				if (!mt.Success) throw new PrismException($"Syntax error (line {line}) in \"{file}\": unexpected character '{src[i]}'");
 				i += mt.Length;
-				if (!mt.Success) throw new PrismException($"Syntax error (line {line}) in \"{file}\": unexpected character '{src[i - mt.Length]}'");
 				var kind = Kinds.FirstOrDefault(k => mt.Groups[k].Success);
 				if (kind != null) t.Add(new Token(kind, mt.Groups[kind].Value, line));
 				line += mt.Value.Count(c => c == '\n');
@@ -106,7 +103,7 @@ namespace Modest.Stubs.Prism
 		}
 
 		Token Peek(int k = 0) => t[Math.Min(p + k, t.Count - 1)];
-		bool Is(string s, int k = 0) => (Peek(k).Kind == "sym" || Peek(k).Kind == "id") && Peek(k).Text == s;
+		bool Is(string s, int k = 0) => Peek(k).Kind != "str" && Peek(k).Text == s;
 		bool Accept(string s) { if (!Is(s)) return false; p++; return true; }
 		void Expect(string s) { if (!Accept(s)) Fail($"expected \"{s}\""); }
 		string Ident() { if (Peek().Kind != "id") Fail("expected identifier"); return t[p++].Text; }
@@ -136,8 +133,7 @@ namespace Modest.Stubs.Prism
 			if (Accept("!")) return new Expr { Op = "!", L = ParseUnary() };
 			if (Accept("-")) return new Expr { Op = "neg", L = ParseUnary() };
 			if (Accept("(")) { var e = ParseExpr(); Expect(")"); return e; }
-			if (Accept("true")) return new Expr { Op = "num", Val = 1 };
-			if (Accept("false")) return new Expr { Op = "num", Val = 0 };
+			if (Is("true") || Is("false")) return new Expr { Op = "num", Val = t[p++].Text == "true" ? 1 : 0 };
 			if (Peek().Kind == "num") return new Expr { Op = "num", Val = double.Parse(t[p++].Text, CultureInfo.InvariantCulture) };
 			return new Expr { Op = "id", Name = Ident() };
 		}
@@ -211,15 +207,14 @@ namespace Modest.Stubs.Prism
 				var u = new Update { Prob = new Expr { Op = "num", Val = 1 } };
 				bool assignNext = Is("(") && Peek(1).Kind == "id" && Is("'", 2) || Is("true") && (Is(";", 1) || Is("+", 1));
 				if (!assignNext) { u.Prob = ParseExpr(); Expect(":"); }
-				if (!Accept("true"))
-					do
-					{
-						Expect("(");
-						var name = Ident();
-						Expect("'"); Expect("=");
-						u.Assigns.Add((name, ParseExpr()));
-						Expect(")");
-					} while (Accept("&"));
+				for (bool more = !Accept("true"); more; more = Accept("&"))
+				{
+					Expect("(");
+					var name = Ident();
+					Expect("'"); Expect("=");
+					u.Assigns.Add((name, ParseExpr()));
+					Expect(")");
+				}
 				c.Updates.Add(u);
 			} while (Accept("+"));
 			Expect(";");
@@ -234,11 +229,11 @@ namespace Modest.Stubs.Prism
 			{
 				string act = null;
 				if (Accept("[")) { act = Peek().Kind == "id" ? Ident() : ""; Expect("]"); }
-				var g = ParseExpr();
+				var item = new RewardItem { Action = act, Guard = ParseExpr() };
 				Expect(":");
-				var v = ParseExpr();
+				item.Value = ParseExpr();
 				Expect(";");
-				if (act != null) items.Add(new RewardItem { Action = act, Guard = g, Value = v });
+				if (act != null) items.Add(item);
 			}
 			m.Rewards.Add((name, items));
 		}
@@ -263,7 +258,6 @@ namespace Modest.Stubs.Prism
 			var op = Ident();
 			if (op == "R")
 			{
-				prop.IsReward = true;
 				if (Accept("{"))
 				{
 					if (Peek().Kind != "str") Fail("expected reward structure name");

@@ -40,7 +40,6 @@ namespace Modest.Stubs.Prism
 		static void Run(string[] args)
 		{
 			Console.WriteLine("PRISM\n=====\n\nVersion: 4.8\n");
-			Console.WriteLine("Command line: prism " + string.Join(" ", args) + "\n");
 			string modelFile = null, propFile = null;
 			bool fixdl = false;
 			var consts = new Dictionary<string, string>();
@@ -67,15 +66,10 @@ namespace Modest.Stubs.Prism
 				Console.WriteLine($"Parsing properties file \"{propFile}\"...\n");
 				props = Parser.ParseProperties(ReadFile(propFile), propFile);
 			}
-			Console.WriteLine($"{props.Count} propert{(props.Count == 1 ? "y" : "ies")}:");
-			for (int i = 0; i < props.Count; i++) Console.WriteLine($"({i + 1}) {props[i].Text}");
 			model.Finish(props.Select(p => p.Goal));
 			var goals = props.Select(p => p.Goal.Compile(model)).ToList();
 			foreach (var p in props.Where(p => p.IsReward)) model.RewardItems(p.Reward);
-			Console.WriteLine($"\nType:        {(model.IsPta ? "PTA" : "MDP")}");
-			Console.WriteLine("Modules:     " + string.Join(" ", model.Modules.Select(m => m.Name)));
-			Console.WriteLine("Variables:   " + string.Join(" ", model.Vars.Select(v => v.Name)) + "\n");
-			Console.WriteLine("Building model...\n\nComputing reachable states...\n");
+			Console.WriteLine($"Type:        {(model.IsPta ? "PTA" : "MDP")}\n\nBuilding model...\n");
 			var sw = Stopwatch.StartNew();
 			model.Build(fixdl);
 			Console.WriteLine($"Time for model construction: {sw.Elapsed.TotalSeconds.ToString("0.000", Inv)} seconds.\n");
@@ -89,7 +83,7 @@ namespace Modest.Stubs.Prism
 				sw.Restart();
 				double v = Checker.Check(model, props[i], goals[i]);
 				Console.WriteLine($"Time for model checking: {sw.Elapsed.TotalSeconds.ToString("0.000", Inv)} seconds.\n");
-				if (!double.IsInfinity(v) && !double.IsNaN(v)) v = double.Parse(v.ToString("G10", Inv), Inv);
+				v = double.Parse(v.ToString("G10", Inv), Inv);
 				Console.WriteLine($"Result: {v.ToString("R", Inv)} (value in the initial state)");
 			}
 		}
@@ -102,33 +96,35 @@ namespace Modest.Stubs.Prism
 	}
 
 	/// <summary>Graph precomputations and value iteration on the explored model.</summary>
-	internal static class Checker
+	internal sealed class Checker
 	{
+		readonly List<List<Choice>> ch;
+
+		Checker(Model m) => ch = m.Choices;
+
+		static bool Hits(Choice c, bool[] r) => c.Succ.Any(t => r[t]);
+
+		static bool[] Not(bool[] a) => a.Select(b => !b).ToArray();
+
 		/// <summary>Computes the value of a property in the initial state.</summary>
 		public static double Check(Model m, Property prop, Func<int[], double> goalF)
 		{
-			int n = m.States.Count;
-			var ch = m.Choices;
+			var c = new Checker(m);
 			var goal = m.States.Select(s => goalF(s) != 0).ToArray();
-			var x = new double[n];
 			if (!prop.IsReward)
 			{
-				var pos = Reach(ch, goal, null, (c, r) => c.Succ.Any(t => r[t]), prop.Max);
-				var one = prop.Max ? Prob1E(ch, goal) : Prob1A(ch, goal);
-				for (int s = 0; s < n; s++) x[s] = one[s] ? 1 : 0;
-				Iterate(ch, prop.Max, x, s => one[s] || !pos[s], (s, j) => 0, c => true);
-				return x[0];
+				var zero = Not(c.Reach(goal, null, Hits, prop.Max));
+				var one = prop.Max ? c.Prob1E(goal) : c.Prob1A(goal);
+				return c.Iterate(prop.Max, one.Select(b => b ? 1.0 : 0).ToArray(), s => one[s] || zero[s], (s, j) => 0, k => true);
 			}
-			var ok = prop.Max ? Prob1A(ch, goal) : Prob1E(ch, goal);
+			var ok = prop.Max ? c.Prob1A(goal) : c.Prob1E(goal);
 			var items = m.RewardItems(prop.Reward).Select(i => (i.Action, G: i.Guard.Compile(m), V: i.Value.Compile(m))).ToList();
-			var rew = m.States.Select((s, k) => ch[k].Select(c => items.Where(i => i.Action == c.Label && i.G(s) != 0).Sum(i => i.V(s))).ToArray()).ToArray();
-			for (int s = 0; s < n; s++) x[s] = goal[s] ? 0 : ok[s] ? 0 : double.PositiveInfinity;
-			Iterate(ch, prop.Max, x, s => goal[s] || !ok[s], (s, j) => rew[s][j], c => c.Succ.All(t => ok[t]));
-			return x[0];
+			var rew = m.States.Select((s, k) => c.ch[k].Select(h => items.Where(i => i.Action == h.Label && i.G(s) != 0).Sum(i => i.V(s))).ToArray()).ToArray();
+			var x = goal.Select((g, s) => g || ok[s] ? 0 : double.PositiveInfinity).ToArray();
+			return c.Iterate(prop.Max, x, s => goal[s] || !ok[s], (s, j) => rew[s][j], k => k.Succ.All(t => ok[t]));
 		}
 
-		/// <summary>Least fixpoint: start from init, add states (within "within") where any (exists) or every (!exists) choice satisfies step.</summary>
-		static bool[] Reach(List<List<Choice>> ch, bool[] init, bool[] within, Func<Choice, bool[], bool> step, bool exists)
+		bool[] Reach(bool[] init, bool[] within, Func<Choice, bool[], bool> step, bool exists)
 		{
 			var r = (bool[])init.Clone();
 			for (bool changed = true; changed;)
@@ -141,39 +137,31 @@ namespace Modest.Stubs.Prism
 			return r;
 		}
 
-		static bool[] Prob1A(List<List<Choice>> ch, bool[] goal)
-		{
-			var avoid = Reach(ch, goal, null, (c, r) => c.Succ.Any(t => r[t]), false).Select(b => !b).ToArray();
-			var bad = Reach(ch, avoid, goal.Select(b => !b).ToArray(), (c, r) => c.Succ.Any(t => r[t]), true);
-			return bad.Select(b => !b).ToArray();
-		}
+		bool[] Prob1A(bool[] goal) => Not(Reach(Not(Reach(goal, null, Hits, false)), Not(goal), Hits, true));
 
-		static bool[] Prob1E(List<List<Choice>> ch, bool[] goal)
+		bool[] Prob1E(bool[] goal)
 		{
-			var u = Enumerable.Repeat(true, goal.Length).ToArray();
-			while (true)
+			for (var u = Enumerable.Repeat(true, goal.Length).ToArray(); ;)
 			{
-				var uu = u;
-				var r = Reach(ch, goal, u, (c, rr) => c.Succ.All(t => uu[t]) && c.Succ.Any(t => rr[t]), true);
+				var r = Reach(goal, u, (c, rr) => c.Succ.All(t => u[t]) && Hits(c, rr), true);
 				if (r.SequenceEqual(u)) return u;
 				u = r;
 			}
 		}
 
-		static void Iterate(List<List<Choice>> ch, bool max, double[] x, Func<int, bool> fix, Func<int, int, double> rew, Func<Choice, bool> allowed)
+		double Iterate(bool max, double[] x, Func<int, bool> fix, Func<int, int, double> rew, Func<Choice, bool> allowed)
 		{
-			var fixd = Enumerable.Range(0, x.Length).Select(fix).ToArray();
+			var use = ch.Select((l, s) => l.Select(c => !fix(s) && allowed(c)).ToArray()).ToArray();
 			for (int it = 0; it < 100000; it++)
 			{
 				double diff = 0;
-				for (int s = 0; s < x.Length; s++)
+				for (int s = x.Length - 1; s >= 0; s--)
 				{
-					if (fixd[s]) continue;
 					double best = double.NaN;
 					for (int j = 0; j < ch[s].Count; j++)
 					{
 						var c = ch[s][j];
-						if (!allowed(c)) continue;
+						if (!use[s][j]) continue;
 						double v = rew(s, j);
 						for (int k = 0; k < c.Succ.Count; k++) v += c.Prob[k] * x[c.Succ[k]];
 						if (double.IsNaN(best) || (max ? v > best : v < best)) best = v;
@@ -184,6 +172,7 @@ namespace Modest.Stubs.Prism
 				}
 				if (diff < 1e-10) break;
 			}
+			return x[0];
 		}
 	}
 }

@@ -104,7 +104,7 @@ namespace Modest.Engines.Prism
                         // the change is made to this process's environment, which the started
                         // PRISM process inherits.
                         if (!path.ToLowerInvariant().Contains(javaExeDir.ToLowerInvariant()))
-                            Environment.SetEnvironmentVariable("PATH", javaExeDir + ";" + path);
+                            Environment.SetEnvironmentVariable("PATH", javaExeDir + Path.PathSeparator + path);
                     }
                     
                     // -------------------------------------------------------------------------------------

@@ -92,9 +92,10 @@ namespace Modest.Executables.Mcpta
                 return null;
             }
 
-            // Digital clocks is used only when the model type is PTA; for any other model type the
-            // plain PRISM conversion is chosen below and the model type passes through unchanged.
-            var transformDigclocks = parameters.PTAMethod == PTAAnalysisMethod.PrismDigitalClocks && parameters.ModelType == ModelType.PTA;
+            // mcpta's digital clocks conversion is used only for a PTA and turns it into an MDP; with
+            // PRISM's digital clocks, games or an MDP the clock check is chosen below and the model
+            // type passes through unchanged.
+            var transformDigclocks = parameters.PTAMethod == PTAAnalysisMethod.McptaDigitalClocks && parameters.ModelType == ModelType.PTA;
 
             // The steps run in the listed order. When FlattenModel is false the flattening step is
             // Guid.Empty, so the chain passes straight from the flattening transformation to the
@@ -224,12 +225,12 @@ namespace Modest.Executables.Mcpta
 
         private static Modest.Engines.Prism.PrismEngines GetPrismEngine(McptaAnalysisParameters parameters)
         { 
-            // Games excludes every other flag. Otherwise Digital and the Hybrid or Mtbdd choice
-            // are OR-ed together as flags, and 0 leaves the engine's default. For example, digital
-            // clocks with Mtbdd gives Digital | Mtbdd.
+            // Games excludes every other flag. Otherwise DigitalClocks and the Hybrid or MTBDD
+            // choice are OR-ed together as flags, and 0 leaves the engine's default. For example,
+            // PRISM's digital clocks with Mtbdd gives DigitalClocks | MTBDD.
             return parameters.PTAMethod == PTAAnalysisMethod.Games ? Modest.Engines.Prism.PrismEngines.Games : (
-                (parameters.PTAMethod == PTAAnalysisMethod.PrismDigitalClocks ? Modest.Engines.Prism.PrismEngines.Digital : 0 )
-                | (parameters.PrismEngine == PrismAnalysisEngine.Hybrid ? Modest.Engines.Prism.PrismEngines.Hybrid : (parameters.PrismEngine == PrismAnalysisEngine.Mtbdd ? Modest.Engines.Prism.PrismEngines.Mtbdd : 0))
+                (parameters.PTAMethod == PTAAnalysisMethod.PrismDigitalClocks ? Modest.Engines.Prism.PrismEngines.DigitalClocks : 0 )
+                | (parameters.PrismEngine == PrismAnalysisEngine.Hybrid ? Modest.Engines.Prism.PrismEngines.Hybrid : (parameters.PrismEngine == PrismAnalysisEngine.Mtbdd ? Modest.Engines.Prism.PrismEngines.MTBDD : 0))
                 );
         }
 

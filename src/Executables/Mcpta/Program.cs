@@ -16,6 +16,8 @@ using System.Threading;
 
 namespace Modest.Executables.Mcpta
 {
+	using Configuration = Modest.Configuration.Configuration;
+
 	public enum PTAAnalysisMethod
 	{
 		[Description("Use mcpta's digital clocks conversion (default).")]
@@ -291,7 +293,7 @@ namespace Modest.Executables.Mcpta
 			}
 		}
 
-		[DefaultValue(ModelType.Mdp)]
+		[DefaultValue(ModelType.PTA)]
 		[Browsable(true)]
 		[Category("")]
 		[Parameter("model-type", Placeholder = "type", Shortcut = "M")]
@@ -674,10 +676,10 @@ namespace Modest.Executables.Mcpta
 			var step = operationState.Bind(new[] { 5f, 4f, 1f });
 
 			// The choice of scheduler conversion depends on the settings: one conversion is used
-			// only for an MDP with mcpta's digital clocks, and the other is used in every other
+			// only for a PTA with mcpta's digital clocks, and the other is used in every other
 			// case.
 			Guid missingNondetSchedulerConversionId;
-			if (parameters.ModelType == ModelType.Mdp && parameters.PTAMethod == PTAAnalysisMethod.McptaDigitalClocks)
+			if (parameters.ModelType == ModelType.PTA && parameters.PTAMethod == PTAAnalysisMethod.McptaDigitalClocks)
 				missingNondetSchedulerConversionId = new Guid("{874497E4-F535-4EA1-B13E-54B5E59C3F22}");
 			else missingNondetSchedulerConversionId = new Guid("{68E38D92-14C1-4774-AEB7-3CEAD9E3822D}");
 
