@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.Linq;
+using Modest.Automaton;
+using Modest.Expressions;
+using Modest.Graphs;
+using Modest.Modularity;
+
+namespace Modest.GuardedCommands
+{
+	/// <summary>
+	/// Parameters of the conversion to guarded commands.
+	/// </summary>
+	public sealed class GuardedCommandsParameters : ParameterObject
+	{
+		/// <summary>The type of the model made; a model without clocks is always an MDP.</summary>
+		public ModelType ModelType { get; set; } = ModelType.PTA;
+
+		/// <inheritdoc/>
+		public override void Load(IParameterObject parameters) => ModelType = ((GuardedCommandsParameters)parameters).ModelType;
+
+		/// <inheritdoc/>
+		public override object Clone() => new GuardedCommandsParameters { ModelType = ModelType };
+	}
+
+	/// <summary>
+	/// Turns a network with one location per automaton into a guarded-command model; transient variables become reward structures.
+	/// </summary>
+	[Export(typeof(IComponent))]
+	public sealed class GuardedCommandsConversion : ModelConversion<NSHAModel, GuardedCommandsParameters>
+	{
+		/// <inheritdoc/>
+		public override Guid Id => new Guid("{BEB903AA-B2DE-46FD-A4A6-E5CB8555449E}");
+		/// <inheritdoc/>
+		public override string Name => "Conversion to guarded commands";
+		/// <inheritdoc/>
+		public override Guid SourceFormalism => new Guid("628230BA-EEC7-4C5B-A94B-BA05B96A854A");
+		/// <inheritdoc/>
+		public override Guid TargetFormalism => new Guid("EA4793C4-690D-46D1-8329-6E4D65065C24");
+		/// <inheritdoc/>
+		public override IEnumerable<Guid> GetSourceRestrictions(IParameterObject conversionParameters) => Enumerable.Empty<Guid>();
+		/// <inheritdoc/>
+		public override IEnumerable<Guid> GetTargetRestrictions(IParameterObject conversionParameters) => Enumerable.Empty<Guid>();
+
+		/// <inheritdoc/>
+		protected override IModel[] Convert(GuardedCommandsParameters parameters, NSHAModel model, OperationState operationState, IErrorHandler errors)
+		{
+			var network = model.AutomataNetwork;
+			var automata = network.AutomataComposition.ToArray();
+			var transients = Declared(network.GlobalVariables, network.InitialValues).Concat(automata.SelectMany(a => Declared(a.Variables, a.InitialValues)))
+				.Where(v => v.Variable.Tag == VariableSymbolTag.TransientVariable).ToArray();
+			var rewards = transients.Select(t => new RewardStructure(t.Variable.Name, automata.SelectMany(a => a.Edges)
+				.Where(e => e.Branches.Any(b => b.Assignments.Any(x => x.Target == t.Variable)))
+				.Select(e => new TransitionReward(e.Label, e.Guard, Expected(e, t.Variable, t.Initial))).ToArray())).ToArray();
+			var modules = automata.Distinct().ToDictionary(a => a, ToModule);
+			var globals = Declared(network.GlobalVariables, network.InitialValues).Where(v => v.Variable.Tag != VariableSymbolTag.TransientVariable).ToArray();
+			bool clocks = globals.Select(v => v.Variable).Concat(modules.Values.SelectMany(m => m.Variables)).Any(v => v.IsClock);
+			var result = new Model(clocks ? parameters.ModelType : ModelType.MDP, Map(network.AutomataComposition, a => modules[a]), network.EdgeLabels, network.Constants,
+				globals.Select(v => v.Variable).ToArray(), globals.Select(v => v.Initial).ToArray(), network.CustomTypes, network.GlobalFunctions, rewards, network.Properties);
+			operationState.MarkCompleted();
+			return new IModel[] { new GuardedCommandsModel(result, null, model.OriginalDocument, model.Restrictions, model.Tags) };
+		}
+
+		static IEnumerable<(VariableSymbol Variable, Expression Initial)> Declared(VariableSymbol[] variables, Expression[] initialValues) =>
+			(variables ?? new VariableSymbol[0]).Select((v, i) => (v, initialValues != null && i < initialValues.Length ? initialValues[i] : null));
+
+		static Module ToModule(Automaton.Automaton automaton)
+		{
+			var state = Declared(automaton.Variables, automaton.InitialValues).Where(v => v.Variable.Tag != VariableSymbolTag.TransientVariable).ToArray();
+			var commands = automaton.Edges.Select(e =>
+			{
+				var p = Probabilities(e);
+				return new Command(e.Label, e.Guard, e.Branches.Select((b, i) => new Update(p[i],
+					b.Assignments.Where(x => x.Target.Tag != VariableSymbolTag.TransientVariable).ToArray())).ToArray());
+			}).ToArray();
+			var invariant = (automaton.InitialLocation ?? automaton.Locations.FirstOrDefault())?.Invariant ?? new BooleanValue(true, null);
+			return new Module(automaton.Name, commands, state.Select(v => v.Variable).ToArray(), state.Select(v => v.Initial).ToArray(), invariant);
+		}
+
+		/// <summary>The branch probabilities; literal weights that do not sum to 1 are normalised.</summary>
+		static Expression[] Probabilities(Edge edge)
+		{
+			var p = edge.Branches.Select(b => b.Probability ?? new NumericValue(1, null)).ToArray();
+			if (!p.All(x => x is NumericValue))
+				return p;
+			double sum = p.Sum(x => ((NumericValue)x).Value);
+			return Math.Abs(sum - 1) < 1e-12 || sum <= 0 ? p : p.Select(x => (Expression)new NumericValue(((NumericValue)x).Value / sum, x.Location)).ToArray();
+		}
+
+		/// <summary>The expected value assigned to a transient variable by an edge; branches not assigning it give its initial value.</summary>
+		static Expression Expected(Edge edge, VariableSymbol variable, Expression initial)
+		{
+			var p = Probabilities(edge);
+			var terms = edge.Branches.Select((b, i) => (P: p[i], V: b.Assignments.FirstOrDefault(x => x.Target == variable)?.Value ?? initial ?? new NumericValue(0, null)))
+				.Where(t => !(t.V is NumericValue n && n.Value == 0)).ToArray();
+			if (terms.All(t => t.P is NumericValue && t.V is NumericValue))
+				return new NumericValue(terms.Sum(t => ((NumericValue)t.P).Value * ((NumericValue)t.V).Value), edge.Guard?.Location);
+			return terms.Select(t => (Expression)new Multiplication(t.P, t.V, t.V.Location)).Aggregate((l, r) => new Addition(l, r, l.Location));
+		}
+
+		static Composition<Module, EdgeLabel> Map(Composition<Automaton.Automaton, EdgeLabel> composition, Func<Automaton.Automaton, Module> module) => composition switch
+		{
+			LeafComponent<Automaton.Automaton, EdgeLabel> leaf => new LeafComponent<Module, EdgeLabel>(module(leaf.Component)),
+			ParallelComposition<Automaton.Automaton, EdgeLabel> parallel => new ParallelComposition<Module, EdgeLabel>(Map(parallel.Left, module), Map(parallel.Right, module), parallel.Synchronised),
+			_ => throw new NotSupportedException("Unsupported composition " + composition.GetType().Name + ".")
+		};
+	}
+}
