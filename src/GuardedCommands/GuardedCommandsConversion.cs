@@ -68,31 +68,16 @@ namespace Modest.GuardedCommands
 		static Module ToModule(Automaton.Automaton automaton)
 		{
 			var state = Declared(automaton.Variables, automaton.InitialValues).Where(v => v.Variable.Tag != VariableSymbolTag.TransientVariable).ToArray();
-			var commands = automaton.Edges.Select(e =>
-			{
-				var p = Probabilities(e);
-				return new Command(e.Label, e.Guard, e.Branches.Select((b, i) => new Update(p[i],
-					b.Assignments.Where(x => x.Target.Tag != VariableSymbolTag.TransientVariable).ToArray())).ToArray());
-			}).ToArray();
+			var commands = automaton.Edges.Select(e => new Command(e.Label, e.Guard, e.Branches.Select(b => new Update(b.Probability,
+				b.Assignments.Where(x => x.Target.Tag != VariableSymbolTag.TransientVariable).ToArray())).ToArray())).ToArray();
 			var invariant = (automaton.InitialLocation ?? automaton.Locations.FirstOrDefault())?.Invariant ?? new BooleanValue(true, null);
 			return new Module(automaton.Name, commands, state.Select(v => v.Variable).ToArray(), state.Select(v => v.Initial).ToArray(), invariant);
-		}
-
-		/// <summary>The branch probabilities; literal weights that do not sum to 1 are normalised.</summary>
-		static Expression[] Probabilities(Edge edge)
-		{
-			var p = edge.Branches.Select(b => b.Probability ?? new NumericValue(1, null)).ToArray();
-			if (!p.All(x => x is NumericValue))
-				return p;
-			double sum = p.Sum(x => ((NumericValue)x).Value);
-			return Math.Abs(sum - 1) < 1e-12 || sum <= 0 ? p : p.Select(x => (Expression)new NumericValue(((NumericValue)x).Value / sum, x.Location)).ToArray();
 		}
 
 		/// <summary>The expected value assigned to a transient variable by an edge; branches not assigning it give its initial value.</summary>
 		static Expression Expected(Edge edge, VariableSymbol variable, Expression initial)
 		{
-			var p = Probabilities(edge);
-			var terms = edge.Branches.Select((b, i) => (P: p[i], V: b.Assignments.FirstOrDefault(x => x.Target == variable)?.Value ?? initial ?? new NumericValue(0, null)))
+			var terms = edge.Branches.Select(b => (P: b.Probability, V: b.Assignments.FirstOrDefault(x => x.Target == variable)?.Value ?? initial ?? new NumericValue(0, null)))
 				.Where(t => !(t.V is NumericValue n && n.Value == 0)).ToArray();
 			if (terms.All(t => t.P is NumericValue && t.V is NumericValue))
 				return new NumericValue(terms.Sum(t => ((NumericValue)t.P).Value * ((NumericValue)t.V).Value), edge.Guard?.Location);

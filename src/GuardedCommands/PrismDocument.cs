@@ -25,17 +25,8 @@ namespace Modest.GuardedCommands
 
 		public bool Save(Stream[] streams, string[] names, OperationState operationState, IErrorHandler errors)
 		{
-			string text, properties;
-			try
-			{
-				text = ModelText(model.Model);
-				properties = string.Concat(model.Model.Properties.Select(p => PropertyText(p) + "\n"));
-			}
-			catch (NotSupportedException e)
-			{
-				errors?.GetLocationErrorHandler(new DocumentLocation(model.OriginalDocument), new Guid("BEB903AA-B2DE-46FD-A4A6-E5CB8555449E"))(string.Empty, e.Message, Severity.Error);
-				return false;
-			}
+			string text = ModelText(model.Model);
+			string properties = string.Concat(model.Model.Properties.Select(p => PropertyText(p) + "\n"));
 			var encoding = new UTF8Encoding(false);
 			streams[0].Write(encoding.GetBytes(text));
 			streams[0].Flush();

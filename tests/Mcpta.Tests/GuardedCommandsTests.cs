@@ -25,8 +25,8 @@ namespace Modest.Tests
 			var loc = new Location("l", withClock ? new LessThanOrEqual(R(c), N(2), null) : null);
 			var a = new EdgeLabel("a");
 			var edge = new Edge(loc, a, new LessThan(R(x), N(1), null), new[] {
-				new Branch(N(1), new[] { new Assignment(x, N(1)), new Assignment(cost, N(2)) }, loc),
-				new Branch(N(3), new[] { new Assignment(cost, N(4)) }, loc) });
+				new Branch(N(0.25), new[] { new Assignment(x, N(1)), new Assignment(cost, N(2)) }, loc),
+				new Branch(N(0.75), new[] { new Assignment(cost, N(4)) }, loc) });
 			var automaton = new Automaton.Automaton("P", new[] { loc }, loc, vars, vars.Select(v => (Expression)N(0)).ToArray(), new[] { edge });
 			var properties = new[] {
 				new Property("P1", null, PropertyClass.Probability, true, new Equal(R(x), N(1), null), null, null),
