@@ -95,7 +95,7 @@ namespace Modest.Tests
 			var errors = new Collector();
 			Assert.Null(Load(text, "e.modest", errors));
 			Assert.StartsWith(expected, errors.Messages[0]);
-			Assert.Equal(text.Contains("Q()") ? "e.modest(2,6): undeclared process 'Q'" : null, errors.Messages.ElementAtOrDefault(1));
+			Assert.Equal(text.Contains("Q()") ? "e.modest(2,5): undeclared process 'Q'" : null, errors.Messages.ElementAtOrDefault(1));
 		}
 	}
 }
