@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Modest.Automaton;
+using Modest.Expressions;
+using Modest.Modularity;
+using static Modest.Automaton.NetworkRewriting;
+
+namespace Modest.Tests
+{
+	using Automaton = Modest.Automaton.Automaton;
+
+	public class ConversionTests
+	{
+		const string Localise = "938E85C2-166C-4F42-BD1A-AF9B3F6608FC", Flatten = "44BFD4AE-505E-4C93-AB6C-F74C6301C1E7",
+			Encode = "9DC5DBF0-56BD-4F2E-B765-1BF3B2E25C2E", Digital = "874497E4-F535-4EA1-B13E-54B5E59C3F22";
+
+		sealed class Errors : IErrorHandler
+		{
+			public readonly List<string> Messages = new List<string>();
+			public ComponentErrorHandler GetComponentErrorHandler(Guid id) => (code, message, severity, location) => Messages.Add(message);
+			public LocationErrorHandler GetLocationErrorHandler(ILocation location, Guid id) => (code, message, severity) => Messages.Add(message);
+		}
+
+		static readonly VariableSymbol c = new VariableSymbol("c", RealType.Instance, VariableSymbolTag.GlobalVariable, null);
+		static readonly VariableSymbol x = new VariableSymbol("x", new IntType(Num(0), Num(5)), VariableSymbolTag.GlobalVariable, null);
+
+		static NSHAModel Model(Property[] properties, params Automaton[] automata) => new NSHAModel(new AutomataNetwork(Compose(automata), Labels(automata).ToArray(),
+			new Constant[0], new[] { c, x }, new Expression[] { Num(0), Num(0) }, new object[0], new object[0], properties, null), null, null, null);
+
+		static Automaton Aut(string name, Location[] locations, params Edge[] edges) => new Automaton(name, locations, locations[0], new VariableSymbol[0], new Expression[0], edges);
+
+		static Edge Edge(Location source, string label, Expression guard, params Branch[] branches) => new Edge(source, new EdgeLabel(label), guard ?? new BooleanValue(true, null), branches);
+
+		static Branch Br(double p, Location target, params Assignment[] assignments) => new Branch(Num(p), assignments, target);
+
+		static Assignment Reset(VariableSymbol v) => new Assignment(v, Num(0));
+
+		static (NSHAModel model, List<string> errors) Run(NSHAModel model, params string[] ids)
+		{
+			Components.Instance.LoadPlugin(typeof(EdgeLabel).Assembly);
+			var graph = new TransformationGraph(ids.Select(id => new Guid(id)).ToArray());
+			var errors = new Errors();
+			var result = graph.Execute(model, graph.GetDefaultParameters(), new OperationState(CancellationToken.None, 100), errors);
+			return ((NSHAModel)result?.Single(), errors.Messages);
+		}
+
+		static object Eval(Expression e, Dictionary<string, double> values)
+			=> ((BooleanValue)e.Replace(n => n is VariableReference r && values.TryGetValue(r.Symbol.Name, out var v) ? Num(v) : FoldNode(n))).Value;
+
+		[Fact]
+		public void DigitalClocks()
+		{
+			var l0 = new Location("l0", new LessThanOrEqual(Ref(c), Num(2), null));
+			var l1 = new Location("l1", null);
+			var p = Aut("P", new[] { l0, l1 }, Edge(l0, "a", new GreaterThanOrEqual(Ref(c), Num(1), null), Br(1, l1, Reset(c))));
+			var timed = new Property("T", null, PropertyClass.Probability, true, new LessThanOrEqual(Ref(VariableSymbol.GlobalTime), Num(3), null), null, null);
+			var (model, errors) = Run(Model(new[] { timed }, p), Localise, Encode, Digital);
+			Assert.Empty(errors);
+			var automata = model.AutomataNetwork.AutomataComposition.ToArray();
+			Assert.Equal(new[] { "P", "GlobalTime" }, automata.Select(a => a.Name));
+			var clock = automata[0].Variables.Single(v => v.Name == "c");
+			Assert.Equal(3.0, ((NumericValue)((IntType)clock.Type).UpperBound).Value);
+			var ticks = automata[0].Edges.Where(e => e.Label.Name == "tick").ToArray();
+			Assert.Equal(2, ticks.Length);
+			Assert.Contains(new EdgeLabel("tick"), model.AutomataNetwork.EdgeLabels);
+			var advance = ticks.Single(e => e.Branches[0].Assignments.Length == 1);
+			Assert.Equal(clock, advance.Branches[0].Assignments[0].Target);
+			Assert.Equal(true, Eval(advance.Guard, new Dictionary<string, double> { ["c"] = 1, ["P_location"] = 0 }));
+			Assert.Equal(false, Eval(advance.Guard, new Dictionary<string, double> { ["c"] = 2, ["P_location"] = 0 }));
+			Assert.Equal(true, Eval(advance.Guard, new Dictionary<string, double> { ["c"] = 2, ["P_location"] = 1 }));
+			Assert.Equal(false, Eval(advance.Guard, new Dictionary<string, double> { ["c"] = 3, ["P_location"] = 1 }));
+			var time = automata[1].Variables.Single();
+			Assert.Equal(4.0, ((NumericValue)((IntType)time.Type).UpperBound).Value);
+			Assert.Equal(2, automata[1].Edges.Length);
+			Assert.Contains(model.AutomataNetwork.Properties[0].PropertyExpression.Descendants(), e => e is VariableReference r && r.Symbol == time);
+
+			var strict = Aut("P", new[] { l1 }, Edge(l1, "a", new GreaterThan(Ref(c), Num(1), null), Br(1, l1)));
+			(model, errors) = Run(Model(new Property[0], strict), Localise, Encode, Digital);
+			Assert.Null(model);
+			Assert.Single(errors);
+		}
+
+		[Fact]
+		public void FlattenJoinsSharedLabels()
+		{
+			Location a0 = new Location("a0", null), a1 = new Location("a1", null), b0 = new Location("b0", null), b1 = new Location("b1", null);
+			var a = Aut("A", new[] { a0, a1 }, Edge(a0, "go", new LessThan(Ref(x), Num(3), null), Br(0.5, a1), Br(0.5, a0)), Edge(a1, "tau", null, Br(1, a0)));
+			var b = Aut("B", new[] { b0, b1 }, Edge(b0, "go", new GreaterThan(Ref(x), Num(0), null), Br(0.25, b1, new Assignment(x, Num(1))), Br(0.75, b0)));
+			var (model, errors) = Run(Model(new Property[0], a, b), Flatten);
+			Assert.Empty(errors);
+			var flat = model.AutomataNetwork.AutomataComposition.Single();
+			Assert.Equal("A_B", flat.Name);
+			Assert.Equal(4, flat.Locations.Length);
+			var go = flat.Edges.Single(e => e.Label.Name == "go");
+			Assert.IsType<BooleanAnd>(go.Guard);
+			Assert.Equal(new[] { 0.125, 0.375, 0.125, 0.375 }, go.Branches.Select(br => ((NumericValue)br.Probability).Value));
+			Assert.Equal("a1_b1", go.Branches[0].Target.Name);
+			Assert.Single(go.Branches[0].Assignments);
+			Assert.Equal(2, flat.Edges.Count(e => e.Label.IsSilent));
+		}
+
+		[Fact]
+		public void LocaliseVariables()
+		{
+			var l = new Location("l", null);
+			var a = Aut("A", new[] { l }, Edge(l, "tau", null, Br(1, l, Reset(c), new Assignment(x, Num(1)))));
+			var b = Aut("B", new[] { l }, Edge(l, "tau", new GreaterThanOrEqual(Ref(c), Num(1), null), Br(1, l)));
+			var (model, errors) = Run(Model(new Property[0], a, b), Localise);
+			Assert.Empty(model.AutomataNetwork.GlobalVariables);
+			Assert.Equal(new[] { c, x }, model.AutomataNetwork.AutomataComposition.First().Variables);
+
+			var both = Aut("B", new[] { l }, Edge(l, "tau", null, Br(1, l, Reset(c))));
+			(model, errors) = Run(Model(new Property[0], a, both), Localise);
+			Assert.Null(model);
+			Assert.Contains("Clock c", Assert.Single(errors));
+		}
+	}
+}
