@@ -35,11 +35,17 @@ namespace Modest.Automaton
 			this.name = name;
 		}
 
+		/// <inheritdoc/>
 		public override Guid Id => id;
+		/// <inheritdoc/>
 		public override string Name => name;
+		/// <inheritdoc/>
 		public override Guid SourceFormalism => formalism;
+		/// <inheritdoc/>
 		public override Guid TargetFormalism => formalism;
+		/// <inheritdoc/>
 		public override IEnumerable<Guid> GetSourceRestrictions(IParameterObject conversionParameters) => Enumerable.Empty<Guid>();
+		/// <inheritdoc/>
 		public override IEnumerable<Guid> GetTargetRestrictions(IParameterObject conversionParameters) => Enumerable.Empty<Guid>();
 
 		protected override IModel[] Convert(TParams conversionParameters, NSHAModel model, OperationState operationState, IErrorHandler errors)

@@ -14,7 +14,8 @@ namespace Modest.Tests
 	public class ConversionTests
 	{
 		const string Localise = "938E85C2-166C-4F42-BD1A-AF9B3F6608FC", Flatten = "44BFD4AE-505E-4C93-AB6C-F74C6301C1E7",
-			Encode = "9DC5DBF0-56BD-4F2E-B765-1BF3B2E25C2E", Digital = "874497E4-F535-4EA1-B13E-54B5E59C3F22";
+			Encode = "9DC5DBF0-56BD-4F2E-B765-1BF3B2E25C2E", Digital = "874497E4-F535-4EA1-B13E-54B5E59C3F22",
+			Experiments = "EFA1EAC4-3C59-44EE-8C2B-AB072CFDB278", Inline = "420D1820-C184-4B9C-AD1C-FE9345479D28", Names = "10D9051D-FA26-468F-B138-60F26C729037";
 
 		sealed class Errors : IErrorHandler
 		{
@@ -37,13 +38,22 @@ namespace Modest.Tests
 
 		static Assignment Reset(VariableSymbol v) => new Assignment(v, Num(0));
 
-		static (NSHAModel model, List<string> errors) Run(NSHAModel model, params string[] ids)
+		static (NSHAModel[] models, List<string> errors) RunAll(NSHAModel model, IExperiment[] experiments, params string[] ids)
 		{
 			Components.Instance.LoadPlugin(typeof(EdgeLabel).Assembly);
 			var graph = new TransformationGraph(ids.Select(id => new Guid(id)).ToArray());
+			var parameters = graph.GetDefaultParameters();
+			if (experiments != null)
+				((ExperimentParameters)parameters(new Guid(Experiments))).Experiments = experiments;
 			var errors = new Errors();
-			var result = graph.Execute(model, graph.GetDefaultParameters(), new OperationState(CancellationToken.None, 100), errors);
-			return ((NSHAModel)result?.Single(), errors.Messages);
+			var result = graph.Execute(model, parameters, new OperationState(CancellationToken.None, 100), errors);
+			return (result?.Cast<NSHAModel>().ToArray(), errors.Messages);
+		}
+
+		static (NSHAModel model, List<string> errors) Run(NSHAModel model, params string[] ids)
+		{
+			var (models, errors) = RunAll(model, null, ids);
+			return (models?.Single(), errors);
 		}
 
 		static object Eval(Expression e, Dictionary<string, double> values)
@@ -115,6 +125,34 @@ namespace Modest.Tests
 			(model, errors) = Run(Model(new Property[0], a, both), Localise);
 			Assert.Null(model);
 			Assert.Contains("Clock c", Assert.Single(errors));
+		}
+
+		[Fact]
+		public void ExperimentsConstantsAndNames()
+		{
+			var max = new VariableSymbol("max", new IntType(null, null), VariableSymbolTag.Constant, null);
+			var n = new VariableSymbol("N", new IntType(null, null), VariableSymbolTag.Constant, null);
+			var y = new VariableSymbol("init", new IntType(Num(0), Ref(n)), VariableSymbolTag.GlobalVariable, null);
+			var l = new Location("l", null);
+			var model = Model(new Property[0], Aut("module", new[] { l }, Edge(l, "rate", new LessThan(Ref(y), Ref(n), null), Br(1, l, new Assignment(y, new Addition(Ref(y), Num(1), null))))));
+			model = model.With(model.AutomataNetwork.With(constants: new[] { new Constant(max, null), new Constant(n, new Addition(Ref(max), Num(1), null)) },
+				globals: new[] { y }, initialValues: new Expression[] { Num(0) }));
+			var experiments = new[] { 2L, 4L }.Select(v => (IExperiment)new Experiment(new[] { new KeyValuePair<string, TypedValue>("max", new TypedValue(v, TypeInfo.LongInteger)) })).ToArray();
+			var (models, errors) = RunAll(model, experiments, Experiments, Inline, Names);
+			Assert.Empty(errors);
+			Assert.Equal(2, models.Length);
+			Assert.Same(experiments[1], models[1].Tags.Last());
+			var network = models[1].AutomataNetwork;
+			Assert.Equal(new[] { "max_", "N" }, network.Constants.Select(k => k.Name));
+			Assert.Equal(5.0, ((NumericValue)network.Constants[1].Value).Value);
+			var v = network.GlobalVariables.Single();
+			Assert.Equal("init_", v.Name);
+			Assert.Equal(5.0, ((NumericValue)((IntType)v.Type).UpperBound).Value);
+			var automaton = network.AutomataComposition.Single();
+			Assert.Equal("module_", automaton.Name);
+			Assert.Equal("rate_", automaton.Edges[0].Label.Name);
+			Assert.Equal("(init_ < 5)", automaton.Edges[0].Guard.ToString());
+			Assert.Equal(v, automaton.Edges[0].Branches[0].Assignments[0].Target);
 		}
 	}
 }
