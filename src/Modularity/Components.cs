@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace Modest
@@ -58,21 +59,27 @@ namespace Modest.Modularity
 		/// <summary>Loads the components an assembly exports.</summary>
 		public void LoadPlugin(Assembly assembly)
 		{
-			using (var container = new CompositionContainer(new AssemblyCatalog(assembly)))
-				foreach (var component in container.GetExportedValues<IComponent>())
-					components[component.Id] = component;
+			lock (components)
+				using (var container = new CompositionContainer(new AssemblyCatalog(assembly)))
+					foreach (var component in container.GetExportedValues<IComponent>())
+						components[component.Id] = component;
 		}
 
 		/// <summary>Gets a loaded component, or throws <see cref="MissingComponentException"/>.</summary>
 		public IComponent GetRequired(Guid id)
 		{
-			if (components.TryGetValue(id, out var component))
-				return component;
+			lock (components)
+				if (components.TryGetValue(id, out var component))
+					return component;
 			throw new MissingComponentException(id);
 		}
 
 		/// <summary>Enumerates the loaded components.</summary>
-		public IEnumerator<IComponent> GetEnumerator() => components.Values.GetEnumerator();
+		public IEnumerator<IComponent> GetEnumerator()
+		{
+			lock (components)
+				return components.Values.ToList().GetEnumerator();
+		}
 
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
