@@ -30,9 +30,12 @@ namespace Modest.Tests
 		}
 
 		[Fact]
-		public void OpenConstantsNeedValidExperiments()
+		public void InputIsSelectedByExtensionOrOptionAndOpenConstantsNeedExperiments()
 		{
 			var folder = McptaRunner.NewFolder();
+			File.Copy(Path.Combine(folder, "pta.modest"), Path.Combine(folder, "model.txt"));
+			Assert.Contains("No input toolchain handles the file \"model.txt\"", McptaRunner.Run(folder, "", "model.txt").Error);
+			Assert.Contains("MAXTRIES", McptaRunner.Run(folder, "", "model.txt", "-I", "modest").Error);
 			Assert.Contains("MAXTRIES", McptaRunner.Run(folder, "", "pta.modest").Error);
 			Assert.Contains("Invalid value", McptaRunner.Run(folder, "", "pta.modest", "-E", "MAXTRIES=x").Error);
 			Assert.Contains("Unknown constant \"NOSUCH\"", McptaRunner.Run(folder, "", "pta.modest", "-E", "NOSUCH=1").Error);
@@ -42,18 +45,18 @@ namespace Modest.Tests
 		public void ExportWritesModelAndPropertiesAndAsksBeforeOverwriting()
 		{
 			var folder = McptaRunner.NewFolder();
-			var (output, error) = McptaRunner.Run(folder, "", "mdp.modest", "-X", "-O", "m.nm", "-P", "m.props");
-			Assert.Equal("", error);
-			var model = File.ReadAllText(Path.Combine(folder, "m.nm"));
-			Assert.StartsWith("mdp", model);
-			Assert.Contains("rewards \"cost\"", model);
-			var properties = File.ReadAllLines(Path.Combine(folder, "m.props"));
-			Assert.Equal(new[] { "\"P1\": Pmax", "\"P2\": Pmin", "\"R1\": R{\"cost\"}min", "\"R2\": R{\"cost\"}max" }, properties.Select(p => p.Substring(0, p.IndexOf('='))));
-			File.WriteAllText(Path.Combine(folder, "m.nm"), "old");
-			Assert.Contains("Overwrite?", McptaRunner.Run(folder, "n\n", "mdp.modest", "-X", "-O", "m.nm", "-P", "m.props").Out);
-			Assert.Equal("old", File.ReadAllText(Path.Combine(folder, "m.nm")));
-			McptaRunner.Run(folder, "", "mdp.modest", "-X", "-O", "m.nm", "-P", "m.props", "-Y");
-			Assert.StartsWith("mdp", File.ReadAllText(Path.Combine(folder, "m.nm")));
+			string[] export = { "pta.modest", "-X", "-O", "p.nm", "-P", "p.props" };
+			Assert.Equal("", McptaRunner.Run(folder, "", export).Error);
+			var model = File.ReadAllText(Path.Combine(folder, "p.nm"));
+			Assert.StartsWith("mdp\n\nconst int MAXTRIES;\n", model);
+			Assert.Contains("\tc : [0..3] init 0;\n", model);
+			Assert.Matches(@"\[tick\] .*\n(.*\n)*module GlobalTime\n\tGlobalTime : \[0\.\.3\] init 0;\n\t\[tick\]", model);
+			var properties = File.ReadAllLines(Path.Combine(folder, "p.props"));
+			Assert.Equal(new[] { "\"PmaxD\": Pmax", "\"PminD\": Pmin", "\"PmaxT\": Pmax", "\"PminT\": Pmin" }, properties.Select(p => p.Substring(0, p.IndexOf('='))));
+			Assert.Contains("Overwrite?", McptaRunner.Run(folder, "n\n", export.Append("-A").Append("games").ToArray()).Out);
+			Assert.Equal(model, File.ReadAllText(Path.Combine(folder, "p.nm")));
+			McptaRunner.Run(folder, "", export.Append("-A").Append("games").Append("-Y").ToArray());
+			Assert.Matches(@"^pta\n(.*\n)*\tc : clock;\n(.*\n)*\tinvariant\n", File.ReadAllText(Path.Combine(folder, "p.nm")));
 		}
 
 		[Fact]
@@ -64,6 +67,40 @@ namespace Modest.Tests
 			Assert.Matches(@"^\+ Standard properties\n  Model construction time: .*\n  States: 5\n", output);
 			Assert.Matches(@"\n  \+ P1\n    Result: 1\n(    .*\n)*  \+ P2\n    Result: 0.75\n", output);
 			Assert.Matches(@"\+ Expected-reward reachability properties\n(  .*\n)*  \+ R1\n    Result: 2\n(    .*\n)*  \+ R2\n    Result: 8\n", output);
+		}
+
+		[Fact]
+		public void GamesSkipRewardAndTimeBoundedGroupsWithWarnings()
+		{
+			var folder = McptaRunner.NewFolder();
+			var (output, error) = McptaRunner.Run(folder, "", "mdp.modest", "-A", "games");
+			Assert.Contains("warning: Reward-based properties are not supported", error);
+			Assert.Contains("+ P2\n    Result: 0.75", output);
+			Assert.DoesNotContain("Expected-reward", output);
+			(output, error) = McptaRunner.Run(folder, "", "pta.modest", "-A", "games", "-E", "MAXTRIES=3");
+			Assert.Contains("skipping time-bounded reachability properties", error);
+			Assert.Contains("+ PmaxD\n      Result: 0.999", output);
+			Assert.DoesNotContain("Time-bounded", output);
+		}
+
+		[Fact]
+		public void EachExperimentGivesItsOwnResultGroup()
+		{
+			var (output, _) = McptaRunner.Run(McptaRunner.NewFolder(), "", "pta.modest", "-E", "MAXTRIES=1", "-E", "MAXTRIES=3");
+			Assert.Matches(@"^\+ MAXTRIES=1\n  \+ Standard properties\n(.*\n)*    \+ PmaxD\n      Result: 0.9\n(.*\n)*\+ MAXTRIES=3\n(.*\n)*    \+ PmaxD\n      Result: 0.999\n(.*\n)*    \+ PmaxT\n      Result: 0.99\n", output);
+		}
+
+		[Fact]
+		public void PrismErrorsAreReportedWithoutResults()
+		{
+			var folder = McptaRunner.NewFolder();
+			var (output, error) = McptaRunner.Run(folder, "", "timelock.modest");
+			Assert.Contains("error: PRISM: Model contains deadlock states", error);
+			Assert.Equal("", output);
+			Assert.Contains("+ Done\n    Result: 0\n", McptaRunner.Run(folder, "", "timelock.modest", "-D").Out);
+			(output, error) = McptaRunner.Run(folder, "", "pta.modest", "-M", "mdp", "-E", "MAXTRIES=3");
+			Assert.Contains("error: PRISM: Clock variables are only allowed in PTA models", error);
+			Assert.Equal("", output);
 		}
 	}
 }
