@@ -120,7 +120,7 @@ namespace Modest.Stubs.Prism
 			var ok = prop.Max ? c.Prob1A(goal) : c.Prob1E(goal);
 			var items = m.RewardItems(prop.Reward).Select(i => (i.Action, G: i.Guard.Compile(m), V: i.Value.Compile(m))).ToList();
 			var rew = m.States.Select((s, k) => c.ch[k].Select(h => items.Where(i => i.Action == h.Label && i.G(s) != 0).Sum(i => i.V(s))).ToArray()).ToArray();
-			var x = goal.Select((g, s) => g || ok[s] ? 0 : double.PositiveInfinity).ToArray();
+			var x = goal.Select((g, s) => g || (ok[s] && prop.Max) ? 0 : double.PositiveInfinity).ToArray();
 			return c.Iterate(prop.Max, x, s => goal[s] || !ok[s], (s, j) => rew[s][j], k => k.Succ.All(t => ok[t]));
 		}
 
@@ -167,7 +167,8 @@ namespace Modest.Stubs.Prism
 						if (double.IsNaN(best) || (max ? v > best : v < best)) best = v;
 					}
 					if (double.IsNaN(best)) continue;
-					diff = Math.Max(diff, Math.Abs(best - x[s]));
+					if (best != x[s])
+						diff = Math.Max(diff, double.IsInfinity(x[s]) ? double.PositiveInfinity : Math.Abs(best - x[s]));
 					x[s] = best;
 				}
 				if (diff < 1e-10) break;
