@@ -63,21 +63,21 @@ namespace Modest.GuardedCommands
 		}
 
 		static IEnumerable<(VariableSymbol Variable, Expression Initial)> Declared(VariableSymbol[] variables, Expression[] initialValues) =>
-			(variables ?? new VariableSymbol[0]).Select((v, i) => (v, initialValues != null && i < initialValues.Length ? initialValues[i] : null));
+			variables.Zip(initialValues, (v, i) => (v, i));
 
 		static Module ToModule(Automaton.Automaton automaton)
 		{
 			var state = Declared(automaton.Variables, automaton.InitialValues).Where(v => v.Variable.Tag != VariableSymbolTag.TransientVariable).ToArray();
 			var commands = automaton.Edges.Select(e => new Command(e.Label, e.Guard, e.Branches.Select(b => new Update(b.Probability,
 				b.Assignments.Where(x => x.Target.Tag != VariableSymbolTag.TransientVariable).ToArray())).ToArray())).ToArray();
-			var invariant = (automaton.InitialLocation ?? automaton.Locations.FirstOrDefault())?.Invariant ?? new BooleanValue(true, null);
+			var invariant = automaton.InitialLocation.Invariant ?? new BooleanValue(true, null);
 			return new Module(automaton.Name, commands, state.Select(v => v.Variable).ToArray(), state.Select(v => v.Initial).ToArray(), invariant);
 		}
 
 		/// <summary>The expected value assigned to a transient variable by an edge; branches not assigning it give its initial value.</summary>
 		static Expression Expected(Edge edge, VariableSymbol variable, Expression initial)
 		{
-			var terms = edge.Branches.Select(b => (P: b.Probability, V: b.Assignments.FirstOrDefault(x => x.Target == variable)?.Value ?? initial ?? new NumericValue(0, null)))
+			var terms = edge.Branches.Select(b => (P: b.Probability, V: b.Assignments.FirstOrDefault(x => x.Target == variable)?.Value ?? initial))
 				.Where(t => !(t.V is NumericValue n && n.Value == 0)).ToArray();
 			if (terms.All(t => t.P is NumericValue && t.V is NumericValue))
 				return new NumericValue(terms.Sum(t => ((NumericValue)t.P).Value * ((NumericValue)t.V).Value), edge.Guard?.Location);

@@ -14,11 +14,8 @@ namespace Modest.Language
 	[Export(typeof(IComponent))]
 	public sealed class ModestInputToolchain : IInputToolchain
 	{
-		/// <summary>The toolchain's id.</summary>
-		public static readonly Guid ToolchainId = new Guid("{0D6E3A2C-5B8B-4B7E-9F1D-6C2E8A4B1F37}");
-
 		/// <inheritdoc/>
-		public Guid Id => ToolchainId;
+		public Guid Id { get; } = new Guid("{0D6E3A2C-5B8B-4B7E-9F1D-6C2E8A4B1F37}");
 		/// <inheritdoc/>
 		public string Name => "modest";
 		/// <inheritdoc/>

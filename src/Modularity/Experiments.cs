@@ -86,9 +86,6 @@ namespace Modest.Modularity
 		}
 
 		/// <inheritdoc/>
-		public override string ToString() => ToString(CultureInfo.InvariantCulture);
-
-		/// <inheritdoc/>
 		public override bool Equals(object obj) => obj is Experiment other && other.values.SequenceEqual(values);
 
 		/// <inheritdoc/>

@@ -90,8 +90,8 @@ namespace Modest.Stubs.Prism
 		/// <summary>Finds the items of a reward structure (null: the first one).</summary>
 		public List<RewardItem> RewardItems(string name)
 		{
-			foreach (var r in Rewards) if (name == null || r.Name == name) return r.Items;
-			throw new PrismException(name == null ? "No reward structure is defined" : $"Reward structure \"{name}\" is not defined");
+			foreach (var r in Rewards) if (r.Name == name) return r.Items;
+			throw new PrismException($"Reward structure \"{name}\" is not defined");
 		}
 
 		/// <summary>Checks the model, fixes the clock ceiling and compiles all expressions.</summary>

@@ -227,13 +227,14 @@ namespace Modest.Stubs.Prism
 			var items = new List<RewardItem>();
 			while (!Accept("endrewards"))
 			{
-				string act = null;
-				if (Accept("[")) { act = Peek().Kind == "id" ? Ident() : ""; Expect("]"); }
-				var item = new RewardItem { Action = act, Guard = ParseExpr() };
+				Expect("[");
+				var item = new RewardItem { Action = Peek().Kind == "id" ? Ident() : "" };
+				Expect("]");
+				item.Guard = ParseExpr();
 				Expect(":");
 				item.Value = ParseExpr();
 				Expect(";");
-				if (act != null) items.Add(item);
+				items.Add(item);
 			}
 			m.Rewards.Add((name, items));
 		}
