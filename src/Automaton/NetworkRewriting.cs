@@ -105,11 +105,12 @@ namespace Modest.Automaton
 
 		/// <summary>
 		/// Rebuilds the network with every symbol mapped (bounds of int types included), then every expression node,
-		/// and automaton and label names.
+		/// and automaton and label names; symbols, if given, receives each symbol's image.
 		/// </summary>
-		public static AutomataNetwork Map(this AutomataNetwork n, Func<VariableSymbol, VariableSymbol> symbol, Func<Expression, Expression> node = null, Func<string, string> name = null)
+		public static AutomataNetwork Map(this AutomataNetwork n, Func<VariableSymbol, VariableSymbol> symbol, Func<Expression, Expression> node = null, Func<string, string> name = null,
+			Dictionary<VariableSymbol, VariableSymbol> symbols = null)
 		{
-			var symbols = new Dictionary<VariableSymbol, VariableSymbol>();
+			symbols ??= new Dictionary<VariableSymbol, VariableSymbol>();
 			name = name ?? (s => s);
 			Expression F(Expression x)
 			{

@@ -14,7 +14,7 @@ namespace Modest.GuardedCommands
 	/// </summary>
 	public sealed class GuardedCommandsParameters : ParameterObject
 	{
-		/// <summary>The type of the model made; a model without clocks is always an MDP.</summary>
+		/// <summary>The type of the model made; a model without clocks and without properties on global time is always an MDP.</summary>
 		public ModelType ModelType { get; set; } = ModelType.PTA;
 
 		/// <inheritdoc/>
@@ -50,12 +50,13 @@ namespace Modest.GuardedCommands
 			var automata = network.AutomataComposition.ToArray();
 			var transients = Declared(network.GlobalVariables, network.InitialValues).Concat(automata.SelectMany(a => Declared(a.Variables, a.InitialValues)))
 				.Where(v => v.Variable.Tag == VariableSymbolTag.TransientVariable).ToArray();
+			var label = Relabel(automata, transients.Length > 0);
 			var rewards = transients.Select(t => new RewardStructure(t.Variable.Name, automata.SelectMany(a => a.Edges)
 				.Where(e => e.Branches.Any(b => b.Assignments.Any(x => x.Target == t.Variable)))
-				.Select(e => new TransitionReward(e.Label, e.Guard, Expected(e, t.Variable, t.Initial))).ToArray())).ToArray();
-			var modules = automata.Distinct().ToDictionary(a => a, ToModule);
+				.Select(e => new TransitionReward(label[e], e.Guard, Expected(e, t.Variable, t.Initial))).ToArray())).ToArray();
+			var modules = automata.Distinct().ToDictionary(a => a, a => ToModule(a, label));
 			var globals = Declared(network.GlobalVariables, network.InitialValues).Where(v => v.Variable.Tag != VariableSymbolTag.TransientVariable).ToArray();
-			bool clocks = globals.Select(v => v.Variable).Concat(modules.Values.SelectMany(m => m.Variables)).Any(v => v.IsClock);
+			bool clocks = globals.Select(v => v.Variable).Concat(modules.Values.SelectMany(m => m.Variables)).Any(v => v.IsClock) || network.Properties.Any(p => p.NeedsGlobalTime);
 			var result = new Model(clocks ? parameters.ModelType : ModelType.MDP, Map(network.AutomataComposition, a => modules[a]), network.EdgeLabels, network.Constants,
 				globals.Select(v => v.Variable).ToArray(), globals.Select(v => v.Initial).ToArray(), network.CustomTypes, network.GlobalFunctions, rewards, network.Properties);
 			operationState.MarkCompleted();
@@ -65,10 +66,36 @@ namespace Modest.GuardedCommands
 		static IEnumerable<(VariableSymbol Variable, Expression Initial)> Declared(VariableSymbol[] variables, Expression[] initialValues) =>
 			variables.Zip(initialValues, (v, i) => (v, i));
 
-		static Module ToModule(Automaton.Automaton automaton)
+		/// <summary>
+		/// Each edge's label, so that a reward item matches its own edge alone: with rewards, edges of one automaton that share a label
+		/// no other automaton uses and may be enabled together each get a new label.
+		/// </summary>
+		static Dictionary<Edge, EdgeLabel> Relabel(Automaton.Automaton[] automata, bool rewards)
+		{
+			var used = automata.SelectMany(a => a.Edges).Select(e => e.Label.Name).ToHashSet();
+			var labels = new Dictionary<Edge, EdgeLabel>();
+			foreach (var a in automata)
+				foreach (var e in a.Edges)
+					labels[e] = rewards && (e.Label.IsSilent || !automata.Any(o => o != a && o.Edges.Any(f => f.Label.Equals(e.Label))))
+						&& a.Edges.Any(f => f != e && f.Label.Equals(e.Label) && !Exclusive(e.Guard, f.Guard))
+						? new EdgeLabel(Enumerable.Range(1, int.MaxValue).Select(k => e.Label.Name + "_" + k).First(used.Add)) : e.Label;
+			return labels;
+		}
+
+		/// <summary>Whether the guards fix one variable to different values.</summary>
+		static bool Exclusive(Expression a, Expression b) => Fixed(a).Any(x => Fixed(b).Any(y => x.Variable == y.Variable && x.Value != y.Value));
+
+		static IEnumerable<(VariableSymbol Variable, double Value)> Fixed(Expression guard) => guard switch
+		{
+			BooleanAnd and => Fixed(and.Left).Concat(Fixed(and.Right)),
+			Equal { Left: VariableReference r, Right: NumericValue v } => new[] { (r.Symbol, v.Value) },
+			_ => Enumerable.Empty<(VariableSymbol, double)>()
+		};
+
+		static Module ToModule(Automaton.Automaton automaton, Dictionary<Edge, EdgeLabel> label)
 		{
 			var state = Declared(automaton.Variables, automaton.InitialValues).Where(v => v.Variable.Tag != VariableSymbolTag.TransientVariable).ToArray();
-			var commands = automaton.Edges.Select(e => new Command(e.Label, e.Guard, e.Branches.Select(b => new Update(b.Probability,
+			var commands = automaton.Edges.Select(e => new Command(label[e], e.Guard, e.Branches.Select(b => new Update(b.Probability,
 				b.Assignments.Where(x => x.Target.Tag != VariableSymbolTag.TransientVariable).ToArray())).ToArray())).ToArray();
 			var invariant = automaton.InitialLocation.Invariant ?? new BooleanValue(true, null);
 			return new Module(automaton.Name, commands, state.Select(v => v.Variable).ToArray(), state.Select(v => v.Initial).ToArray(), invariant);

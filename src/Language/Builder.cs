@@ -14,6 +14,8 @@ namespace Modest.Language
 		{
 			public Expression Invariant;
 			public readonly List<(EdgeLabel Label, Expression Guard, List<(Expression P, Assignment[] A, Node T)> Branches)> Edges = new();
+			/// <summary>Nodes whose first edges (under the guard) and invariant stand here too: a call or a do takes no step of its own.</summary>
+			public readonly List<(Node Target, Expression Guard, SourceLocation At)> Links = new();
 		}
 
 		Dictionary<string, Node> entries;
@@ -32,7 +34,7 @@ namespace Modest.Language
 				composition = composition == null ? leaf : new ParallelComposition<Pta, EdgeLabel>(composition, leaf, actions.Where(a => used.Contains(a) && labels.Contains(a)).ToArray());
 				used.UnionWith(labels);
 			}
-			return new AutomataNetwork(composition, actions.ToArray(), constants.ToArray(), variables.ToArray(), initialValues.ToArray(), new object[0], new object[0], properties.ToArray(), new SourceLocation(file, 1, 1));
+			return failed ? null : new AutomataNetwork(composition, actions.ToArray(), constants.ToArray(), variables.ToArray(), initialValues.ToArray(), new object[0], new object[0], properties.ToArray(), new SourceLocation(file, 1, 1));
 		}
 
 		Pta Automaton(string process, Dictionary<string, int> names)
@@ -47,9 +49,12 @@ namespace Modest.Language
 			}
 			var index = new Dictionary<Node, int> { [order[0]] = 0 };
 			for (int i = 0; i < order.Count; i++)
+			{
+				Resolve(order[i], new HashSet<Node>());
 				foreach (var branch in order[i].Edges.SelectMany(e => e.Branches))
 					if (index.TryAdd(branch.T, order.Count))
 						order.Add(branch.T);
+			}
 			var locations = order.Select((n, i) => new Location("l" + i, n.Invariant)).ToArray();
 			var edges = order.SelectMany((n, i) => n.Edges.Select(e => new Edge(locations[i], e.Label, e.Guard,
 				e.Branches.Select(b => new Branch(b.P, b.A, locations[index[b.T]])).ToArray()))).ToArray();
@@ -77,7 +82,7 @@ namespace Modest.Language
 						next = Compile(s.Items[i], null, false, next, null, exit);
 					return s.Items.Count == 0 ? Jump(start, next, guard) : Compile(s.Items[0], start, shared, next, guard, exit);
 				case Kind.Call:
-					return Jump(start, Entry(s.Name), guard);
+					return Jump(start, Entry(s.Name), guard, s.Location);
 				case Kind.Break:
 					return Jump(start, exit, guard);
 				case Kind.Stop:
@@ -97,7 +102,7 @@ namespace Modest.Language
 					var loop = guard == null && !shared ? start ?? new Node() : new Node();
 					foreach (var item in s.Items)
 						Compile(item, loop, true, loop, null, next);
-					return loop == start ? start : Jump(start, loop, guard);
+					return loop == start ? start : Jump(start, loop, guard, s.Location);
 				default:
 					start ??= new Node();
 					var branches = new List<(Expression, Assignment[], Node)>();
@@ -114,13 +119,36 @@ namespace Modest.Language
 			}
 		}
 
-		Node Jump(Node start, Node target, Expression guard)
+		/// <summary>Continues from start to target: by a tau edge, or, given the location of a call or do, by a link.</summary>
+		Node Jump(Node start, Node target, Expression guard, SourceLocation link = null)
 		{
 			if (start == null && guard == null)
 				return target;
 			start ??= new Node();
-			start.Edges.Add((EdgeLabel.Silent, guard ?? new BooleanValue(true, null), new() { (new NumericValue(1, null), new Assignment[0], target) }));
+			if (link != null)
+				start.Links.Add((target, guard, link));
+			else
+				start.Edges.Add((EdgeLabel.Silent, guard ?? new BooleanValue(true, null), new() { (new NumericValue(1, null), new Assignment[0], target) }));
 			return start;
+		}
+
+		/// <summary>Gives the node the edges and invariants of the nodes it links to; reports a cycle of links at its call.</summary>
+		void Resolve(Node node, HashSet<Node> open)
+		{
+			open.Add(node);
+			foreach (var (target, guard, at) in node.Links)
+			{
+				if (open.Contains(target))
+				{
+					Error(at, "cycle of process calls without an action");
+					continue;
+				}
+				Resolve(target, open);
+				node.Invariant = NetworkRewriting.And(node.Invariant, target.Invariant);
+				node.Edges.AddRange(target.Edges.Select(e => (e.Label, NetworkRewriting.And(guard, e.Guard), e.Branches)));
+			}
+			node.Links.Clear();
+			open.Remove(node);
 		}
 
 		static Expression And(Expression left, Expression right) => left == null ? right : new BooleanAnd(left, right, right.Location);

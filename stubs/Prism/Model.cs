@@ -87,7 +87,7 @@ namespace Modest.Stubs.Prism
 			return f(null);
 		}
 
-		/// <summary>Finds the items of a reward structure (null: the first one).</summary>
+		/// <summary>Finds the items of the named reward structure.</summary>
 		public List<RewardItem> RewardItems(string name)
 		{
 			foreach (var r in Rewards) if (r.Name == name) return r.Items;

@@ -78,7 +78,7 @@ namespace Modest.Stubs.Prism
 	/// <summary>Recursive-descent parser for models and properties.</summary>
 	internal sealed class Parser
 	{
-		static readonly Regex Lex = new(@"\G(?:\s+|//[^\n]*|(?<id>[A-Za-z_]\w*)|(?<num>\d+(?:\.\d+)?)|""(?<str>[^""]*)""|(?<sym>->|=>|<=|>=|!=|\.\.|[\[\](){};:,'=<>&|!+*/?-]))");
+		static readonly Regex Lex = new(@"\G(?:\s+|(?<id>[A-Za-z_]\w*)|(?<num>\d+(?:\.\d+)?)|""(?<str>[^""]*)""|(?<sym>->|=>|<=|>=|!=|\.\.|[\[\](){};:,'=<>&|!+*/?-]))");
 		static readonly string[] Kinds = { "id", "num", "str", "sym" };
 		static readonly string[][] Levels = { new[] { "|" }, new[] { "&" }, new[] { "=", "!=" }, new[] { "<", "<=", ">", ">=" }, new[] { "+", "-" }, new[] { "*", "/" } };
 		readonly List<Token> t = new();
@@ -107,6 +107,7 @@ namespace Modest.Stubs.Prism
 		bool Accept(string s) { if (!Is(s)) return false; p++; return true; }
 		void Expect(string s) { if (!Accept(s)) Fail($"expected \"{s}\""); }
 		string Ident() { if (Peek().Kind != "id") Fail("expected identifier"); return t[p++].Text; }
+		string Str() { if (Peek().Kind != "str") Fail("expected quoted name"); return t[p++].Text; }
 		void Fail(string what) => throw new PrismException($"Syntax error (line {Peek().Line}) in \"{file}\": {what} but found \"{Peek().Text}\"");
 
 		/// <summary>Parses an expression (implication is loosest and right-associative).</summary>
@@ -157,7 +158,7 @@ namespace Modest.Stubs.Prism
 
 		void ParseConst(Model m, Dictionary<string, string> consts)
 		{
-			string type = Is("int") || Is("double") || Is("bool") ? t[p++].Text : "int";
+			string type = Ident();
 			string name = Ident();
 			double val;
 			if (Accept("=")) val = m.EvalConst(ParseExpr(), name);
@@ -223,7 +224,7 @@ namespace Modest.Stubs.Prism
 
 		void ParseRewards(Model m)
 		{
-			string name = Peek().Kind == "str" ? t[p++].Text : "";
+			string name = Str();
 			var items = new List<RewardItem>();
 			while (!Accept("endrewards"))
 			{
@@ -243,7 +244,6 @@ namespace Modest.Stubs.Prism
 		public static List<Property> ParseProperties(string src, string file)
 		{
 			var res = new List<Property>();
-			src = Regex.Replace(src, "//[^\n]*", "");
 			foreach (var chunk in src.Split(';'))
 			{
 				var text = Regex.Replace(chunk.Trim(), @"\s+", " ");
@@ -255,16 +255,14 @@ namespace Modest.Stubs.Prism
 		Property ParseProperty(string text)
 		{
 			var prop = new Property { Text = text };
-			if (Peek().Kind == "str" && Is(":", 1)) p += 2;
+			Str();
+			Expect(":");
 			var op = Ident();
 			if (op == "R")
 			{
-				if (Accept("{"))
-				{
-					if (Peek().Kind != "str") Fail("expected reward structure name");
-					prop.Reward = t[p++].Text;
-					Expect("}");
-				}
+				Expect("{");
+				prop.Reward = Str();
+				Expect("}");
 				op = "R" + Ident();
 			}
 			if (op != "Pmin" && op != "Pmax" && op != "Rmin" && op != "Rmax") Fail("expected Pmin, Pmax, Rmin or Rmax");

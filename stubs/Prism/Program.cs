@@ -57,15 +57,10 @@ namespace Modest.Stubs.Prism
 				else if (modelFile == null) modelFile = a;
 				else propFile ??= a;
 			}
-			if (modelFile == null) throw new PrismException("No model file specified");
 			Console.WriteLine($"Parsing model file \"{modelFile}\"...\n");
 			var model = new Parser(ReadFile(modelFile), modelFile).ParseModel(consts);
-			var props = new List<Property>();
-			if (propFile != null)
-			{
-				Console.WriteLine($"Parsing properties file \"{propFile}\"...\n");
-				props = Parser.ParseProperties(ReadFile(propFile), propFile);
-			}
+			Console.WriteLine($"Parsing properties file \"{propFile}\"...\n");
+			var props = Parser.ParseProperties(ReadFile(propFile), propFile);
 			model.Finish(props.Select(p => p.Goal));
 			var goals = props.Select(p => p.Goal.Compile(model)).ToList();
 			foreach (var p in props.Where(p => p.IsReward)) model.RewardItems(p.Reward);
@@ -117,33 +112,45 @@ namespace Modest.Stubs.Prism
 				var one = prop.Max ? c.Prob1E(goal) : c.Prob1A(goal);
 				return c.Iterate(prop.Max, one.Select(b => b ? 1.0 : 0).ToArray(), s => one[s] || zero[s], (s, j) => 0, k => true);
 			}
-			var ok = prop.Max ? c.Prob1A(goal) : c.Prob1E(goal);
+			var pick = new Choice[goal.Length];
+			var ok = prop.Max ? c.Prob1A(goal) : c.Prob1E(goal, pick);
 			var items = m.RewardItems(prop.Reward).Select(i => (i.Action, G: i.Guard.Compile(m), V: i.Value.Compile(m))).ToList();
 			var rew = m.States.Select((s, k) => c.ch[k].Select(h => items.Where(i => i.Action == h.Label && i.G(s) != 0).Sum(i => i.V(s))).ToArray()).ToArray();
-			var x = goal.Select((g, s) => g || (ok[s] && prop.Max) ? 0 : double.PositiveInfinity).ToArray();
+			var x = goal.Select((g, s) => g || ok[s] ? 0 : double.PositiveInfinity).ToArray();
+			// Rmin iterates from above, from the value of the scheduler that Prob1E's picks give, which reaches the goal.
+			if (!prop.Max)
+				c.Iterate(false, x, s => goal[s] || !ok[s], (s, j) => rew[s][j], new HashSet<Choice>(pick).Contains);
 			return c.Iterate(prop.Max, x, s => goal[s] || !ok[s], (s, j) => rew[s][j], k => k.Succ.All(t => ok[t]));
 		}
 
-		bool[] Reach(bool[] init, bool[] within, Func<Choice, bool[], bool> step, bool exists)
+		bool[] Reach(bool[] init, bool[] within, Func<Choice, bool[], bool> step, bool exists, Choice[] pick = null)
 		{
 			var r = (bool[])init.Clone();
 			for (bool changed = true; changed;)
 			{
 				changed = false;
 				for (int s = r.Length - 1; s >= 0; s--)
-					if (!r[s] && (within == null || within[s]) && (exists ? ch[s].Any(c => step(c, r)) : ch[s].All(c => step(c, r))))
+				{
+					var c = !r[s] && (within == null || within[s]) ? ch[s].FirstOrDefault(c => step(c, r)) : null;
+					if (c != null && (exists || ch[s].All(c => step(c, r))))
+					{
 						r[s] = changed = true;
+						if (pick != null)
+							pick[s] = c;
+					}
+				}
 			}
 			return r;
 		}
 
 		bool[] Prob1A(bool[] goal) => Not(Reach(Not(Reach(goal, null, Hits, false)), Not(goal), Hits, true));
 
-		bool[] Prob1E(bool[] goal)
+		/// <summary>The states that some scheduler takes to the goal with probability 1; pick gets one choice of such a scheduler per state.</summary>
+		bool[] Prob1E(bool[] goal, Choice[] pick = null)
 		{
 			for (var u = Enumerable.Repeat(true, goal.Length).ToArray(); ;)
 			{
-				var r = Reach(goal, u, (c, rr) => c.Succ.All(t => u[t]) && Hits(c, rr), true);
+				var r = Reach(goal, u, (c, rr) => c.Succ.All(t => u[t]) && Hits(c, rr), true, pick);
 				if (r.SequenceEqual(u)) return u;
 				u = r;
 			}

@@ -129,19 +129,24 @@ namespace Modest.Expressions
 	/// </summary>
 	public static class ClockExtensions
 	{
-		/// <summary>For each clock, the largest constant it is compared with; null expressions are skipped.</summary>
+		/// <summary>
+		/// For each clock, the largest constant (a number or a named constant) it is compared with, null where
+		/// no single one is; null expressions are skipped.
+		/// </summary>
 		public static Dictionary<VariableSymbol, Expression> GetMaximumClockValues(this IEnumerable<Expression> expressions, Dictionary<VariableSymbol, Expression> maximumValues)
 		{
 			foreach (var comparison in expressions.Where(e => e != null).SelectMany(e => e.Descendants()).OfType<BinaryExpression>())
 			{
 				if (!(comparison is LessThan || comparison is LessThanOrEqual || comparison is GreaterThan || comparison is GreaterThanOrEqual || comparison is Equal || comparison is NotEqual))
 					continue;
-				var clock = (comparison.Left as VariableReference ?? comparison.Right as VariableReference)?.Symbol;
-				var bound = comparison.Right as NumericValue ?? comparison.Left as NumericValue;
-				if (clock == null || bound == null || !clock.IsClock)
+				var clock = comparison.Operands.OfType<VariableReference>().FirstOrDefault(r => r.Symbol.IsClock);
+				var bound = comparison.Left == clock ? comparison.Right : comparison.Left;
+				if (clock == null || !(bound is NumericValue || bound is VariableReference { Symbol.Tag: VariableSymbolTag.Constant }))
 					continue;
-				if (!maximumValues.TryGetValue(clock, out var max) || !(max is NumericValue m) || m.Value < bound.Value)
-					maximumValues[clock] = bound;
+				if (!maximumValues.TryGetValue(clock.Symbol, out var max) || max is NumericValue m && bound is NumericValue b && m.Value < b.Value)
+					maximumValues[clock.Symbol] = bound;
+				else if (!(max is NumericValue && bound is NumericValue) && !Equals(max, bound))
+					maximumValues[clock.Symbol] = null;
 			}
 			return maximumValues;
 		}
