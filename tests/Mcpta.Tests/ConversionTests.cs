@@ -93,6 +93,42 @@ namespace Modest.Tests
 		}
 
 		[Fact]
+		public void DigitalClocksAdvanceSharedClocksAndCapResets()
+		{
+			var l = new Location("l", null);
+			var a = Aut("A", new[] { l }, Edge(l, "a", new GreaterThanOrEqual(Ref(c), Num(2), null), Br(1, l, new Assignment(c, Num(5)))));
+			var b = Aut("B", new[] { new Location("m", new LessThanOrEqual(Ref(c), Num(1), null)) });
+			var (model, errors) = Run(Model(new Property[0], a, b), Localise, Digital);
+			Assert.Empty(errors);
+			var automata = model.AutomataNetwork.AutomataComposition.ToArray();
+			Assert.Equal(3.0, ((NumericValue)automata[0].Edges.Single(e => e.Label.Name == "a").Branches[0].Assignments[0].Value).Value);
+			var tick = automata[1].Edges.Single();
+			Assert.Equal(true, Eval(tick.Guard, new Dictionary<string, double> { ["c"] = 0 }));
+			Assert.Equal(false, Eval(tick.Guard, new Dictionary<string, double> { ["c"] = 1 }));
+		}
+
+		[Fact]
+		public void ClocksComparedWithOpenConstants()
+		{
+			var n = new VariableSymbol("N", new IntType(null, null), VariableSymbolTag.Constant, null);
+			var l = new Location("l", new LessThanOrEqual(Ref(c), Ref(n), null));
+			NSHAModel WithN(Expression bound)
+			{
+				var model = Model(new Property[0], Aut("P", new[] { l }, Edge(l, "a", new GreaterThanOrEqual(Ref(c), bound, null), Br(1, l))));
+				return model.With(model.AutomataNetwork.With(constants: new[] { new Constant(n, null) }));
+			}
+			var (digital, errors) = Run(WithN(Ref(n)), Localise, Digital);
+			Assert.Empty(errors);
+			var clock = digital.AutomataNetwork.AutomataComposition.Single().Variables.Single(v => v.Name == "c");
+			Assert.Equal("(N + 1)", ((IntType)clock.Type).UpperBound.ToString());
+			(digital, errors) = Run(WithN(Num(2)), Localise, Digital);
+			Assert.Null(digital);
+			Assert.Contains("depends on N", Assert.Single(errors));
+			(_, errors) = Run(WithN(Ref(n)), Localise, "68E38D92-14C1-4774-AEB7-3CEAD9E3822D");
+			Assert.Empty(errors);
+		}
+
+		[Fact]
 		public void FlattenJoinsSharedLabels()
 		{
 			Location a0 = new Location("a0", null), a1 = new Location("a1", null), b0 = new Location("b0", null), b1 = new Location("b1", null);

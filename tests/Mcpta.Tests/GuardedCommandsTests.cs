@@ -31,8 +31,13 @@ namespace Modest.Tests
 			var properties = new[] {
 				new Property("P1", null, PropertyClass.Probability, true, new Equal(R(x), N(1), null), null, null),
 				new Property("R1", null, PropertyClass.RewardBounded, false, new Equal(R(x), N(1), null), cost, null) };
-			var network = new AutomataNetwork(new LeafComponent<Automaton.Automaton, EdgeLabel>(automaton), new[] { a }, new Constant[0], new VariableSymbol[0], new Expression[0], new object[0], new object[0], properties, null);
+			return Convert(automaton, properties, requested);
+		}
 
+		static (GuardedCommandsModel Model, string Text, string Properties) Convert(Automaton.Automaton automaton, Property[] properties, ModelType requested)
+		{
+			var network = new AutomataNetwork(new LeafComponent<Automaton.Automaton, EdgeLabel>(automaton), automaton.Edges.Select(e => e.Label).Distinct().ToArray(),
+				new Constant[0], new VariableSymbol[0], new Expression[0], new object[0], new object[0], properties, null);
 			Components.Instance.LoadPlugin(typeof(GuardedCommandsModel).Assembly);
 			var conversion = (IModelConversion)Components.Instance.GetRequired(new Guid("BEB903AA-B2DE-46FD-A4A6-E5CB8555449E"));
 			var parameters = conversion.GetDefaultParameters();
@@ -54,6 +59,18 @@ namespace Modest.Tests
 			var rewards = text.IndexOf("rewards \"cost\"\n\t[a] (x<1) : 3.5;\nendrewards\n");
 			Assert.True(module >= 0 && rewards > module, text);
 			Assert.Equal("\"P1\": Pmax=? [ F (x=1) ];\n\"R1\": R{\"cost\"}min=? [ F (x=1) ];\n", properties);
+		}
+
+		[Fact]
+		public void RewardItemsMatchTheirOwnEdge()
+		{
+			var cost = new VariableSymbol("cost", new IntType(N(0), N(9)), VariableSymbolTag.TransientVariable, null);
+			var loc = new Location("l", null);
+			Edge Pay(double value) => new Edge(loc, EdgeLabel.Silent, new BooleanValue(true, null), new[] { new Branch(N(1), new[] { new Assignment(cost, N(value)) }, loc) });
+			var automaton = new Automaton.Automaton("P", new[] { loc }, loc, new[] { cost }, new Expression[] { N(0) }, new[] { Pay(1), Pay(5) });
+			var text = Convert(automaton, new Property[0], ModelType.PTA).Text;
+			Assert.Contains("\t[tau_1] true -> true;\n\t[tau_2] true -> true;\n", text);
+			Assert.Contains("rewards \"cost\"\n\t[tau_1] true : 1;\n\t[tau_2] true : 5;\nendrewards\n", text);
 		}
 
 		[Fact]

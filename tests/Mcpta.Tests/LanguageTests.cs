@@ -86,10 +86,23 @@ namespace Modest.Tests
 			Assert.IsType<NumericValue>(network.InitialValues[0]);
 		}
 
+		[Fact]
+		public void CallsAndDoLoopsTakeNoStepOfTheirOwn()
+		{
+			var main = LoadFile("callalt.modest").AutomataComposition.Single();
+			var first = main.Edges.Where(e => e.Source == main.InitialLocation).ToArray();
+			Assert.Equal(new[] { "a", "tau" }, first.Select(e => e.Label.Name));
+			Assert.All(first, e => Assert.NotEmpty(e.Branches[0].Assignments));
+			Assert.NotNull(main.InitialLocation.Invariant);
+			var loop = Load("action a, b; process P() { alt { :: do { :: a } :: b } } P()", "t.modest").AutomataComposition.Single();
+			Assert.Equal(new[] { "a", "b" }, loop.Edges.Where(e => e.Source == loop.InitialLocation).Select(e => e.Label.Name).Order());
+		}
+
 		[Theory]
 		[InlineData("action a;\nprocess P() {\n  a b }\nP()", "e.modest(3,5): expected")]
 		[InlineData("action a;\nprocess P() { when(y > 1) a }\nP()", "e.modest(2,20): undeclared name 'y'")]
 		[InlineData("process P() {\n\tc; Q() }\nP()", "e.modest(2,2): undeclared action 'c'")]
+		[InlineData("process A() { B() }\nprocess B() {\n  A() }\nA()", "e.modest(3,3): cycle of process calls")]
 		public void ErrorsAtLineAndColumn(string text, string expected)
 		{
 			var errors = new Collector();

@@ -70,6 +70,20 @@ namespace Modest.Tests
 		}
 
 		[Fact]
+		public void MinimalExpectedRewardPassesAProbabilisticLoop()
+		{
+			Assert.Contains("+ Emin\n    Result: 8\n", McptaRunner.Run(McptaRunner.NewFolder(), "", "retry.modest").Out);
+		}
+
+		[Fact]
+		public void TimeBoundsWithoutClocksWithPrismDigitalClocks()
+		{
+			var (output, error) = McptaRunner.Run(McptaRunner.NewFolder(), "", "untimed.modest", "-A", "prismdigitalclocks");
+			Assert.Equal("", error);
+			Assert.Matches(@"\+ PT\n    Result: 1\n(    .*\n)*  \+ PTmin\n    Result: 0\n", output);
+		}
+
+		[Fact]
 		public void GamesSkipRewardAndTimeBoundedGroupsWithWarnings()
 		{
 			var folder = McptaRunner.NewFolder();
