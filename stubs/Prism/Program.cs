@@ -174,8 +174,7 @@ namespace Modest.Stubs.Prism
 						if (double.IsNaN(best) || (max ? v > best : v < best)) best = v;
 					}
 					if (double.IsNaN(best)) continue;
-					if (best != x[s])
-						diff = Math.Max(diff, double.IsInfinity(x[s]) ? double.PositiveInfinity : Math.Abs(best - x[s]));
+					diff = Math.Max(diff, Math.Abs(best - x[s]));
 					x[s] = best;
 				}
 				if (diff < 1e-10) break;
