@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using Modest.Executables.Mcpta;
 
 namespace Modest.Tests
 {
@@ -27,6 +28,9 @@ namespace Modest.Tests
 			Assert.Contains("An output model file must be specified in export mode.", export);
 			Assert.Contains("An output properties file must be specified in export mode.", export);
 			Assert.Equal("Unknown option \"--frobnicate\".\n" + hint + "\n", McptaRunner.Run(folder, "", "--frobnicate").Error);
+			var reloaded = new McptaParams { ExportMode = true };
+			reloaded.Load(new McptaParams());
+			Assert.Equal("", reloaded.Error);
 		}
 
 		[Fact]

@@ -466,11 +466,10 @@ namespace Modest.Executables.Mcpta
 
 			// This runs after the analysis-mode check above and only fills the slot while it is
 			// still empty, so a "cannot be specified in analysis mode" error is never overwritten.
-			// The check does not test exportMode, so in analysis mode with no output file this
-			// sets the "must be specified" error.
+			// It applies only in export mode.
 			if (propertyName == "OutputFile" || propertyName == "ExportMode")
 			{
-				if (string.IsNullOrEmpty(this["OutputFile"]))
+				if (this.exportMode && string.IsNullOrEmpty(this["OutputFile"]))
 				{
 					if (string.IsNullOrEmpty(this.outputFile))
 						this["OutputFile"] = "An output model file must be specified in export mode.";
@@ -484,7 +483,7 @@ namespace Modest.Executables.Mcpta
 			// if no earlier rule already filled the slot.
 			if (propertyName == "PropertiesFile" || propertyName == "ExportMode")
 			{
-				if (string.IsNullOrEmpty(this["PropertiesFile"]))
+				if (this.exportMode && string.IsNullOrEmpty(this["PropertiesFile"]))
 				{
 					if (string.IsNullOrEmpty(this.propertiesFile))
 						this["PropertiesFile"] = "An output properties file must be specified in export mode.";
