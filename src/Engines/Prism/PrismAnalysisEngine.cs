@@ -140,8 +140,8 @@ namespace Modest.Engines.Prism
                 try
                 {
                     var configuration = Configuration.Configuration.Get("Externals");
-                    this.defaultPrismPath = (string)configuration["prism-path"];
-                    this.defaultJavaPath = (string)configuration["java-path"];
+                    this.defaultPrismPath = configuration["prism-path"];
+                    this.defaultJavaPath = configuration["java-path"];
                     // An empty or missing configured path yields null rather than a FileInfo for
                     // an empty path, which would throw.
                     this.prismExecutable = string.IsNullOrEmpty(this.defaultPrismPath) ? null : new FileInfo(this.defaultPrismPath);
@@ -170,8 +170,8 @@ namespace Modest.Engines.Prism
                 // Unlike the default constructor, a configuration failure here is not caught and
                 // aborts deserialization.
                 var configuration = Configuration.Configuration.Get("Externals");
-                this.defaultPrismPath = (string)configuration["prism-path"];
-                this.defaultJavaPath = (string)configuration["java-path"];
+                this.defaultPrismPath = configuration["prism-path"];
+                this.defaultJavaPath = configuration["java-path"];
                 string prismPath = information.GetString("prismPath");
                 string javaPath = information.GetString("javaPath");
                 // A stored null or empty path means the setting followed the configured default,
@@ -309,7 +309,7 @@ namespace Modest.Engines.Prism
         protected override IAnalysisResults Analyze(AnalysisParams analysisParams, GuardedCommandsModel gcModel, IEnumerable<IExperiment> modelParameters, OperationState operationState, IErrorHandler errors)
         {
             var ceh = errors.GetComponentErrorHandler(id);
-            var location = new DocumentLocation(((Modest.Modularity.Model)gcModel).OriginalDocument);
+            var location = new DocumentLocation(gcModel.OriginalDocument);
             
             // The sparse, hybrid and MTBDD engines cannot take PTA models, so the analysis ends
             // with an error before any files are written.
@@ -363,23 +363,23 @@ namespace Modest.Engines.Prism
 
                 // GetTempFileName creates empty files, which is why they are opened with Truncate
                 // below and deleted in the finally block.
-                string fileName = Path.GetTempFileName();
-                string fileName2 = Path.GetTempFileName();
+                string modelFileName = Path.GetTempFileName();
+                string propertiesFileName = Path.GetTempFileName();
 
                 try
                 {
                     // The streams are disposed before PRISM runs, so the model files are flushed
                     // and not locked when the checker reads them.
-                    using (var file = File.Open(fileName, FileMode.Truncate, FileAccess.Write, FileShare.None))
-                    using (var file2 = File.Open(fileName2, FileMode.Truncate, FileAccess.Write, FileShare.None))
-                    if (!doc.Save(new Stream[] { file, file2 }, new string[] { fileName, fileName2 }, opState[1], errors))
+                    using (var modelFile = File.Open(modelFileName, FileMode.Truncate, FileAccess.Write, FileShare.None))
+                    using (var propertiesFile = File.Open(propertiesFileName, FileMode.Truncate, FileAccess.Write, FileShare.None))
+                    if (!doc.Save(new Stream[] { modelFile, propertiesFile }, new string[] { modelFileName, propertiesFileName }, opState[1], errors))
                         continue;
 
                     // An explicitly set executable takes precedence; otherwise it is searched for
                     // anew on every combination.
                     var prism = new PrismRunner(EngineParameters.PrismExecutable == null ? LocatePrism() : EngineParameters.PrismExecutable.FullName,
                         EngineParameters.JavaExecutable == null ? LocateJava() : EngineParameters.JavaExecutable.FullName);
-                    var job = new PrismJob(fileName, fileName2, ((Modest.Modularity.Model)gcModel).Properties.ToArray(), analysisParams.PrismEngine, experiments, location,
+                    var job = new PrismJob(modelFileName, propertiesFileName, gcModel.Properties.ToArray(), analysisParams.PrismEngine, experiments, location,
                            !analysisParams.AbortOnDeadlockTimelock,
                            Modest.Modularity.Model.FormatTags(gcModel, CultureInfo.InvariantCulture, true));
                     var dataSet = prism.RunPrism(job, opState[2], ceh);
@@ -393,13 +393,13 @@ namespace Modest.Engines.Prism
                     // lets the second be removed.
                     try
                     {
-                        File.Delete(fileName);
+                        File.Delete(modelFileName);
                     }
                     catch
                     { }
                     try
                     {
-                        File.Delete(fileName2);
+                        File.Delete(propertiesFileName);
                     }
                     catch
                     { }
@@ -414,7 +414,7 @@ namespace Modest.Engines.Prism
             // Null is returned when no combination produced data, including after cancellation or
             // an early break.
             if (results.Count > 0)
-                return new AnalysisResults(((Modest.Modularity.Model)gcModel).OriginalDocument, new DataSet(results.ToArray()));
+                return new AnalysisResults(gcModel.OriginalDocument, new DataSet(results.ToArray()));
             
             return null;
         }

@@ -372,8 +372,8 @@ namespace Modest.Engines.Prism
                                 long scaledValue = (long)(value * 10);
                                 var memUnit = m.Groups["memunit"].Value.ToLowerInvariant();
                                 long factor = (memUnit == "kb") ? (1024) : ((memUnit == "mb") ? (1024 * 1024) : 1);
-                                long value2 = scaledValue * factor / 10;
-                                dataList.AddLast(new TypedValue(value2, TypeInfo.Bytes));
+                                long bytes = scaledValue * factor / 10;
+                                dataList.AddLast(new TypedValue(bytes, TypeInfo.Bytes));
                                 descriptionList.AddLast(memoryUsageDescription);
                             }
                             return;

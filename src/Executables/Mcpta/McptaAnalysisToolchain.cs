@@ -76,8 +76,6 @@ namespace Modest.Executables.Mcpta
             // that follow.
             var states = operationState.Bind(1, 99);
 
-            var pars = modelParameters.ToArray();
-
             var m = model as NSHAModel;
 
             if (m == null)
@@ -98,16 +96,16 @@ namespace Modest.Executables.Mcpta
             var transformDigclocks = parameters.PTAMethod == PTAAnalysisMethod.McptaDigitalClocks && parameters.ModelType == ModelType.PTA;
 
             // The steps run in the listed order. When FlattenModel is false the flattening step is
-            // Guid.Empty, so the chain passes straight from the flattening transformation to the
-            // PRISM conversion.
+            // Guid.Empty, so the chain passes straight from localising variables to encoding
+            // locations.
             var method = new TransformationGraph(
-                new Guid("EFA1EAC4-3C59-44EE-8C2B-AB072CFDB278"),                                                      // Convert PTA to NSHA model implementation
-                new Guid("420D1820-C184-4B9C-AD1C-FE9345479D28"),                                                      // Convert model to guarded command model implementation id
-                new Guid("938E85C2-166C-4F42-BD1A-AF9B3F6608FC"),                                                      // GuardedCommandModel flattening transformation implementation id
-                parameters.FlattenModel ? new Guid("44BFD4AE-505E-4C93-AB6C-F74C6301C1E7") : Guid.Empty,               // Guarded command flattened model implementation id
-                new Guid("9DC5DBF0-56BD-4F2E-B765-1BF3B2E25C2E"),                                                      // GuardedCommandModel to PrismModel model transformation implementation
-                new Guid("5D060603-BFC5-4279-A99D-B9D5BA5778C4"),                                                      // PrismModel parameter injection transformation
-                transformDigclocks ? new Guid("874497E4-F535-4EA1-B13E-54B5E59C3F22") : new Guid("68E38D92-14C1-4774-AEB7-3CEAD9E3822D"),             // Guarded command to explicit model transformation implementation id
+                new Guid("EFA1EAC4-3C59-44EE-8C2B-AB072CFDB278"),                                                      // Apply experiments
+                new Guid("420D1820-C184-4B9C-AD1C-FE9345479D28"),                                                      // Inline constants
+                new Guid("938E85C2-166C-4F42-BD1A-AF9B3F6608FC"),                                                      // Localise variables
+                parameters.FlattenModel ? new Guid("44BFD4AE-505E-4C93-AB6C-F74C6301C1E7") : Guid.Empty,               // Flatten network
+                new Guid("9DC5DBF0-56BD-4F2E-B765-1BF3B2E25C2E"),                                                      // Encode locations
+                new Guid("5D060603-BFC5-4279-A99D-B9D5BA5778C4"),                                                      // Split model according to property type
+                transformDigclocks ? new Guid("874497E4-F535-4EA1-B13E-54B5E59C3F22") : new Guid("68E38D92-14C1-4774-AEB7-3CEAD9E3822D"),             // Digital clocks or clock check
                 new Guid("10D9051D-FA26-468F-B138-60F26C729037"),
                 new Guid("BEB903AA-B2DE-46FD-A4A6-E5CB8555449E")
                 );
@@ -152,10 +150,9 @@ namespace Modest.Executables.Mcpta
                 // Go through the applicable restrictions and check the models
                 if (analysisEngine.GetRestrictions(analysisParameters).CheckRestrictions(result[k], restrictionsStates[0], errors))
                 {
-                    var model2 = result[k] as GuardedCommandsModel;
                     // Experiments are already injected into the model by the chain, so the engine
                     // gets an empty experiment list.
-                    var analysisResult = analysisEngine.Analyze(analysisParameters, model2, new IExperiment[0],
+                    var analysisResult = analysisEngine.Analyze(analysisParameters, result[k], new IExperiment[0],
                         restrictionsStates[1], errors);
 
                     if (analysisResult != null)

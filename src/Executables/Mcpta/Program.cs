@@ -674,13 +674,13 @@ namespace Modest.Executables.Mcpta
 			// and saving.
 			var step = operationState.Bind(new[] { 5f, 4f, 1f });
 
-			// The choice of scheduler conversion depends on the settings: one conversion is used
-			// only for a PTA with mcpta's digital clocks, and the other is used in every other
-			// case.
-			Guid missingNondetSchedulerConversionId;
+			// The choice of clock conversion depends on the settings: the digital clocks conversion
+			// is used only for a PTA with mcpta's digital clocks, and the clock check is used in
+			// every other case.
+			Guid clockConversionId;
 			if (parameters.ModelType == ModelType.PTA && parameters.PTAMethod == PTAAnalysisMethod.McptaDigitalClocks)
-				missingNondetSchedulerConversionId = new Guid("{874497E4-F535-4EA1-B13E-54B5E59C3F22}");
-			else missingNondetSchedulerConversionId = new Guid("{68E38D92-14C1-4774-AEB7-3CEAD9E3822D}");
+				clockConversionId = new Guid("{874497E4-F535-4EA1-B13E-54B5E59C3F22}");
+			else clockConversionId = new Guid("{68E38D92-14C1-4774-AEB7-3CEAD9E3822D}");
 
 			var transformation = new TransformationGraph(
 				// preparations, part 1
@@ -691,7 +691,7 @@ namespace Modest.Executables.Mcpta
 				parameters.FlattenModel ? new Guid("{44BFD4AE-505E-4C93-AB6C-F74C6301C1E7}") : Guid.Empty,
 				// preparations, part 2
 				new Guid("{9DC5DBF0-56BD-4F2E-B765-1BF3B2E25C2E}"),
-				missingNondetSchedulerConversionId,
+				clockConversionId,
 				new Guid("{10D9051D-FA26-468F-B138-60F26C729037}"),
 				new Guid("{BEB903AA-B2DE-46FD-A4A6-E5CB8555449E}")
 			);
@@ -745,10 +745,10 @@ namespace Modest.Executables.Mcpta
 			// Configured executable paths override the engine defaults. The properties are set
 			// through reflection by name, so the engine parameters type must expose
 			// PrismExecutable and JavaExecutable as FileInfo properties.
-			if(!string.IsNullOrEmpty(Configuration.Get("Externals")["prism-path"] as string))
-				analysisEngine.EngineParameters.GetType().GetProperty("PrismExecutable").SetValue(analysisEngine.EngineParameters, new FileInfo((string)Configuration.Get("Externals")["prism-path"]), null);
-			if (!string.IsNullOrEmpty(Configuration.Get("Externals")["java-path"] as string))
-				analysisEngine.EngineParameters.GetType().GetProperty("JavaExecutable").SetValue(analysisEngine.EngineParameters, new FileInfo((string)Configuration.Get("Externals")["java-path"]), null);
+			if(!string.IsNullOrEmpty(Configuration.Get("Externals")["prism-path"]))
+				analysisEngine.EngineParameters.GetType().GetProperty("PrismExecutable").SetValue(analysisEngine.EngineParameters, new FileInfo(Configuration.Get("Externals")["prism-path"]), null);
+			if (!string.IsNullOrEmpty(Configuration.Get("Externals")["java-path"]))
+				analysisEngine.EngineParameters.GetType().GetProperty("JavaExecutable").SetValue(analysisEngine.EngineParameters, new FileInfo(Configuration.Get("Externals")["java-path"]), null);
 			var results = analysisToolchain.Analyze(parameters, nstaModel, experiments, operationState, errors);
 			return results;
 		}
