@@ -81,9 +81,9 @@ namespace Modest.Stubs.Prism
 		static readonly Regex Lex = new(@"\G(?:\s+|(?<id>[A-Za-z_]\w*)|(?<num>\d+(?:\.\d+)?)|""(?<str>[^""]*)""|(?<sym>->|=>|<=|>=|!=|\.\.|[\[\](){};:,'=<>&|!+*/?-]))");
 		static readonly string[] Kinds = { "id", "num", "str", "sym" };
 		static readonly string[][] Levels = { new[] { "|" }, new[] { "&" }, new[] { "=", "!=" }, new[] { "<", "<=", ">", ">=" }, new[] { "+", "-" }, new[] { "*", "/" } };
-		readonly List<Token> t = new();
+		readonly List<Token> tokens = new();
 		readonly string file;
-		int p;
+		int pos;
 
 		/// <summary>Tokenises the given source text.</summary>
 		public Parser(string src, string file)
@@ -96,18 +96,18 @@ namespace Modest.Stubs.Prism
 				if (!mt.Success) throw new PrismException($"Syntax error (line {line}) in \"{file}\": unexpected character '{src[i]}'");
 				i += mt.Length;
 				var kind = Kinds.FirstOrDefault(k => mt.Groups[k].Success);
-				if (kind != null) t.Add(new Token(kind, mt.Groups[kind].Value, line));
+				if (kind != null) tokens.Add(new Token(kind, mt.Groups[kind].Value, line));
 				line += mt.Value.Count(c => c == '\n');
 			}
-			t.Add(new Token("eof", "end of file", line));
+			tokens.Add(new Token("eof", "end of file", line));
 		}
 
-		Token Peek(int k = 0) => t[Math.Min(p + k, t.Count - 1)];
+		Token Peek(int k = 0) => tokens[Math.Min(pos + k, tokens.Count - 1)];
 		bool Is(string s, int k = 0) => Peek(k).Kind != "str" && Peek(k).Text == s;
-		bool Accept(string s) { if (!Is(s)) return false; p++; return true; }
+		bool Accept(string s) { if (!Is(s)) return false; pos++; return true; }
 		void Expect(string s) { if (!Accept(s)) Fail($"expected \"{s}\""); }
-		string Ident() { if (Peek().Kind != "id") Fail("expected identifier"); return t[p++].Text; }
-		string Str() { if (Peek().Kind != "str") Fail("expected quoted name"); return t[p++].Text; }
+		string Ident() { if (Peek().Kind != "id") Fail("expected identifier"); return tokens[pos++].Text; }
+		string Str() { if (Peek().Kind != "str") Fail("expected quoted name"); return tokens[pos++].Text; }
 		void Fail(string what) => throw new PrismException($"Syntax error (line {Peek().Line}) in \"{file}\": {what} but found \"{Peek().Text}\"");
 
 		/// <summary>Parses an expression (implication is loosest and right-associative).</summary>
@@ -123,7 +123,7 @@ namespace Modest.Stubs.Prism
 			var l = ParseLevel(lv + 1);
 			for (string op; (op = Levels[lv].FirstOrDefault(o => Is(o))) != null;)
 			{
-				p++;
+				pos++;
 				l = new Expr { Op = op, L = l, R = ParseLevel(lv + 1) };
 			}
 			return l;
@@ -134,8 +134,8 @@ namespace Modest.Stubs.Prism
 			if (Accept("!")) return new Expr { Op = "!", L = ParseUnary() };
 			if (Accept("-")) return new Expr { Op = "neg", L = ParseUnary() };
 			if (Accept("(")) { var e = ParseExpr(); Expect(")"); return e; }
-			if (Is("true") || Is("false")) return new Expr { Op = "num", Val = t[p++].Text == "true" ? 1 : 0 };
-			if (Peek().Kind == "num") return new Expr { Op = "num", Val = double.Parse(t[p++].Text, CultureInfo.InvariantCulture) };
+			if (Is("true") || Is("false")) return new Expr { Op = "num", Val = tokens[pos++].Text == "true" ? 1 : 0 };
+			if (Peek().Kind == "num") return new Expr { Op = "num", Val = double.Parse(tokens[pos++].Text, CultureInfo.InvariantCulture) };
 			return new Expr { Op = "id", Name = Ident() };
 		}
 

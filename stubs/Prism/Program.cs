@@ -93,9 +93,9 @@ namespace Modest.Stubs.Prism
 	/// <summary>Graph precomputations and value iteration on the explored model.</summary>
 	internal sealed class Checker
 	{
-		readonly List<List<Choice>> ch;
+		readonly List<List<Choice>> choices;
 
-		Checker(Model m) => ch = m.Choices;
+		Checker(Model m) => choices = m.Choices;
 
 		static bool Hits(Choice c, bool[] r) => c.Succ.Any(t => r[t]);
 
@@ -115,7 +115,7 @@ namespace Modest.Stubs.Prism
 			var pick = new Choice[goal.Length];
 			var ok = prop.Max ? c.Prob1A(goal) : c.Prob1E(goal, pick);
 			var items = m.RewardItems(prop.Reward).Select(i => (i.Action, G: i.Guard.Compile(m), V: i.Value.Compile(m))).ToList();
-			var rew = m.States.Select((s, k) => c.ch[k].Select(h => items.Where(i => i.Action == h.Label && i.G(s) != 0).Sum(i => i.V(s))).ToArray()).ToArray();
+			var rew = m.States.Select((s, k) => c.choices[k].Select(h => items.Where(i => i.Action == h.Label && i.G(s) != 0).Sum(i => i.V(s))).ToArray()).ToArray();
 			var x = goal.Select((g, s) => g || ok[s] ? 0 : double.PositiveInfinity).ToArray();
 			// Rmin iterates from above, from the value of the scheduler that Prob1E's picks give, which reaches the goal.
 			if (!prop.Max)
@@ -131,8 +131,8 @@ namespace Modest.Stubs.Prism
 				changed = false;
 				for (int s = r.Length - 1; s >= 0; s--)
 				{
-					var c = !r[s] && (within == null || within[s]) ? ch[s].FirstOrDefault(c => step(c, r)) : null;
-					if (c != null && (exists || ch[s].All(c => step(c, r))))
+					var c = !r[s] && (within == null || within[s]) ? choices[s].FirstOrDefault(c => step(c, r)) : null;
+					if (c != null && (exists || choices[s].All(c => step(c, r))))
 					{
 						r[s] = changed = true;
 						if (pick != null)
@@ -158,16 +158,16 @@ namespace Modest.Stubs.Prism
 
 		double Iterate(bool max, double[] x, Func<int, bool> fix, Func<int, int, double> rew, Func<Choice, bool> allowed)
 		{
-			var use = ch.Select((l, s) => l.Select(c => !fix(s) && allowed(c)).ToArray()).ToArray();
+			var use = choices.Select((l, s) => l.Select(c => !fix(s) && allowed(c)).ToArray()).ToArray();
 			for (int it = 0; it < 100000; it++)
 			{
 				double diff = 0;
 				for (int s = x.Length - 1; s >= 0; s--)
 				{
 					double best = double.NaN;
-					for (int j = 0; j < ch[s].Count; j++)
+					for (int j = 0; j < choices[s].Count; j++)
 					{
-						var c = ch[s][j];
+						var c = choices[s][j];
 						if (!use[s][j]) continue;
 						double v = rew(s, j);
 						for (int k = 0; k < c.Succ.Count; k++) v += c.Prob[k] * x[c.Succ[k]];
