@@ -122,8 +122,7 @@ namespace Modest.Executables.Mcpta
             // Model type
             getter(new Guid("BEB903AA-B2DE-46FD-A4A6-E5CB8555449E")).GetType().GetProperty("ModelType").SetValue(getter(new Guid("BEB903AA-B2DE-46FD-A4A6-E5CB8555449E")), transformDigclocks ? ModelType.MDP : parameters.ModelType, null);
 
-            // The result holds one model per output of the chain. With flattening there is one per
-            // experiment, and without it a single model carries all experiments.
+            // The result holds one model per experiment and property group.
             var result = method.Execute(m, getter, states[0], errors);
 
             if (result == null)
@@ -179,9 +178,8 @@ namespace Modest.Executables.Mcpta
                 var m2 = r.Item1;
                 var analysisResult = r.Item2;
 
-                // Get the model's single data set (If this model was
-                // not flattened, it contains all of the experiments'
-                // data sets.)
+                // Get the model's single data set (the engine analyses
+                // each model once, with the empty experiment).
                 var dataSet = analysisResult.Results.DataSets.First();
 
                 // Get experiment the model relates to
